@@ -176,6 +176,10 @@ namespace Rentador
 
             // The control panel is built once, here, with the shared HAL and database managers and
             // the web root path, and is then shared as a singleton.
+            // The panel empties the web plans folder on start, and uploads land in data/files
+            // beside the config folder; both must exist.
+            Directory.CreateDirectory(Path.Combine(Environment.WebRootPath, "data/plans"));
+            Directory.CreateDirectory(Path.Combine(Directory.GetParent(appFolder).FullName, "data/files"));
             var controlPanel = new Rentador.Core.ControlPanel(halManager, dbManager, Environment.WebRootPath);
             services.AddSingleton(controlPanel);
 

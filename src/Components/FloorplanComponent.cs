@@ -468,10 +468,10 @@ namespace Rentador.Components
            // A node shows only if its type, and for power switches the connected device, has its
            // checkbox set. Any other type or device value is never shown.
            if ((node.Node.Type == NodeType.Microrisc_DaliBridge && showMicroDali) ||
-               (node.Node.Type == NodeType.Savee_LightSensor && showLux) ||
-             (node.Node.Type == NodeType.Savee_PowerSwitch && node.Node.ConnectedDevice == Device.LIGHT && showPSLight) ||
-              (node.Node.Type == NodeType.Savee_PowerSwitch && node.Node.ConnectedDevice == Device.PLUG && showPSPlug) ||
-              (node.Node.Type == NodeType.Savee_PowerSwitch && node.Node.ConnectedDevice == Device.UNKNOWN && showPSUnknown) )
+               (node.Node.Type == NodeType.Ralrorex_Luxmeter && showLux) ||
+             (node.Node.Type == NodeType.Ralrorex_PowerSwitch && node.Node.ConnectedDevice == Device.LIGHT && showPSLight) ||
+              (node.Node.Type == NodeType.Ralrorex_PowerSwitch && node.Node.ConnectedDevice == Device.PLUG && showPSPlug) ||
+              (node.Node.Type == NodeType.Ralrorex_PowerSwitch && node.Node.ConnectedDevice == Device.UNKNOWN && showPSUnknown) )
            {
            // With showUnconnected set, only nodes that are not connected pass. With it cleared,
            // connection state does not matter.
@@ -1506,7 +1506,7 @@ namespace Rentador.Components
             {
                 // With image data validation turned off, only what is needed for the dimensions is
                 // read, not the whole picture.
-                using (Image img = Image.FromStream(stm, false, false))
+                using (System.Drawing.Image img = System.Drawing.Image.FromStream(stm, false, false))
                 {
                     planSize = new SizeF(img.Width, img.Height);
                 }

@@ -5,8 +5,6 @@ using System.Net;
 using Rentador.Core;
 using System.Timers;
 using Blazorise;
-using Rentador.UI;
-using Rentador.Types;
 using Microsoft.AspNetCore.Components.Authorization;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Identity;

@@ -171,7 +171,7 @@ namespace Rentador.Components
                 {
                     // Offers only nodes from all gateways that are not yet in the group. Luxmeters
                     // are excluded because they have their own add dialog.
-                    if (GroupObject.Nodes.FindIndex(n => n.Id == node.Id) < 0 && node.Type != Core.NodeType.Savee_Luxmeter)
+                    if (GroupObject.Nodes.FindIndex(n => n.Id == node.Id) < 0 && node.Type != Core.NodeType.Ralrorex_Luxmeter)
                         allNodes.Add(new Core.NodeSelect(node) { IsSelected = false });
                 }
             }
@@ -188,7 +188,7 @@ namespace Rentador.Components
             modalCaption = "Odebrání prvku";
 
             // Luxmeters are left out here and removed only through the luxmeter dialog.
-            foreach (var node in GroupObject.Nodes.FindAll(n => n.Type != Core.NodeType.Savee_Luxmeter))
+            foreach (var node in GroupObject.Nodes.FindAll(n => n.Type != Core.NodeType.Ralrorex_Luxmeter))
                 allNodes.Add(new Core.NodeSelect(node) { IsSelected = false });
 
             modalRemoveNode.Show();
@@ -208,7 +208,7 @@ namespace Rentador.Components
                 {
                     // Only luxmeters with both calibration bounds set (each above -1) can be
                     // added, so uncalibrated meters never reach automatic regulation.
-                    if (GroupObject.Nodes.FindIndex(n => n.Id == node.Id) < 0 && node.Type == Core.NodeType.Savee_Luxmeter
+                    if (GroupObject.Nodes.FindIndex(n => n.Id == node.Id) < 0 && node.Type == Core.NodeType.Ralrorex_Luxmeter
                         && node.CalibratedMin > -1 && node.CalibratedMax > -1)
                         allNodes.Add(new Core.NodeSelect(node));
                 }
@@ -221,7 +221,7 @@ namespace Rentador.Components
             allNodes.Clear();
             filteredRemoveNodes.Clear();
             modalCaption = "Odebrání luxmetru";
-            foreach (var node in GroupObject.Nodes.FindAll(n => n.Type == Core.NodeType.Savee_Luxmeter))
+            foreach (var node in GroupObject.Nodes.FindAll(n => n.Type == Core.NodeType.Ralrorex_Luxmeter))
             {
                 allNodes.Add(new Core.NodeSelect(node));
             }

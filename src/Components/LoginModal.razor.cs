@@ -1,4 +1,3 @@
-using Rentador.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -267,6 +266,7 @@ namespace Rentador.Components
             else
             {
                 loginError = true;
+                StateHasChanged();
                 logger.Info("Username or password is incorrect.");
             }
         }

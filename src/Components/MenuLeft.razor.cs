@@ -85,6 +85,8 @@ namespace Rentador.Components
                         AddMenuItem(start, 76, "Nodes", "fa-lightbulb fa-fw", "\r\n     Prvky\r\n    ");
                         start.AddMarkupContent(84, "\r\n   ");
                         AddMenuItem(start, 85, "Settings", "fa-sliders-h fa-fw", "\r\n     Nastavení\r\n    ");
+                        start.AddMarkupContent(93, "\r\n   ");
+                        AddLoginItem(start, 94);
                     }));
                     menu.CloseComponent();
                 }));
@@ -112,6 +114,36 @@ namespace Rentador.Components
                     link.AddAttribute(sequence + 6, "IconName", (object)iconName);
                     link.CloseComponent();
                     link.AddMarkupContent(sequence + 7, caption);
+                }));
+                item.CloseComponent();
+            }));
+            builder.CloseComponent();
+        }
+
+        /// <summary>
+        /// Opens the login dialog for an anonymous user and signs a signed-in one out. Uses
+        /// sequence numbers sequence through sequence+7.
+        /// </summary>
+        private void AddLoginItem(RenderTreeBuilder builder, int sequence)
+        {
+            bool signedIn = User?.Identity?.IsAuthenticated == true;
+            builder.OpenComponent<BarItem>(sequence);
+            builder.AddAttribute(sequence + 1, "ChildContent", (RenderFragment)(item =>
+            {
+                item.OpenComponent<BarLink>(sequence + 2);
+                item.AddAttribute(sequence + 3, "onclick", EventCallback.Factory.Create(this, () =>
+                {
+                    if (signedIn)
+                        LoginModal?.SignOut();
+                    else
+                        LoginModal?.Show();
+                }));
+                item.AddAttribute(sequence + 4, "ChildContent", (RenderFragment)(link =>
+                {
+                    link.OpenComponent<BarIcon>(sequence + 5);
+                    link.AddAttribute(sequence + 6, "IconName", (object)(signedIn ? "fas fa-sign-out-alt fa-fw" : "fas fa-sign-in-alt fa-fw"));
+                    link.CloseComponent();
+                    link.AddContent(sequence + 7, signedIn ? "Odhlásit" : "Přihlásit");
                 }));
                 item.CloseComponent();
             }));

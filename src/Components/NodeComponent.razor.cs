@@ -41,7 +41,7 @@ namespace Rentador.Components
 
         /// <summary>
         /// Reference captured from the calibration Modal. It is assigned only when the node type is
-        /// Dali_Lux, because the modal is rendered only for that type.
+        /// Ralrorex_Luxmeter, because the modal is rendered only for that type.
         /// </summary>
         private Blazorise.Modal modalCaliberLux;
         /// <summary>
@@ -123,7 +123,7 @@ namespace Rentador.Components
 
             // A region restarts sequence numbering, so the modal builder can begin again at 0
             // without colliding with the card's numbers.
-            if (NodeObject.Type == NodeType.Dali_Lux)
+            if (NodeObject.Type == NodeType.Ralrorex_Luxmeter)
             {
                 builder.OpenRegion(13);
                 RenderCalibrationModal(builder);
@@ -181,7 +181,7 @@ namespace Rentador.Components
 
             // A light sensor has no power switch. It shows the raw lux value from NodeObject.Value
             // instead.
-            if (NodeObject.Type == NodeType.Dali_Lux)
+            if (NodeObject.Type == NodeType.Ralrorex_Luxmeter)
             {
                 builder.OpenComponent<Blazorise.Text>(6);
                 builder.AddAttribute(7, "Weight", TextWeight.Bold);
@@ -317,8 +317,8 @@ namespace Rentador.Components
             builder.CloseComponent();
 
             // A light sensor has no attached device, so the device selector is hidden for
-            // Dali_Lux.
-            if (NodeObject.Type != NodeType.Dali_Lux)
+            // Ralrorex_Luxmeter.
+            if (NodeObject.Type != NodeType.Ralrorex_Luxmeter)
             {
                 builder.OpenComponent<Field>(64);
                 builder.AddAttribute(65, "Horizontal", true);
@@ -360,7 +360,7 @@ namespace Rentador.Components
                 builder.CloseComponent();
             }
 
-            if (NodeObject.Type == NodeType.Dali_Lux)
+            if (NodeObject.Type == NodeType.Ralrorex_Luxmeter)
             {
                 builder.OpenComponent<Divider>(93);
                 builder.CloseComponent();
@@ -637,7 +637,7 @@ namespace Rentador.Components
             }
             else
             {
-                if (NodeObject.Type == NodeType.Dali_Lux)
+                if (NodeObject.Type == NodeType.Ralrorex_Luxmeter)
                 {
                     // Calibrated means all four values are non-negative and each minimum is
                     // strictly below its maximum. Min 0 with max 0 still counts as uncalibrated.
@@ -658,7 +658,7 @@ namespace Rentador.Components
             }
             else
             {
-                if (NodeObject.Type == NodeType.Dali_Lux)
+                if (NodeObject.Type == NodeType.Ralrorex_Luxmeter)
                 {
                     // Uses the same calibration test as GetClassCard. The header colour and the
                     // card border must agree.

@@ -47,9 +47,9 @@ namespace Rentador.Components
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            // Microrisc_RControl3 nodes are drawn as light-level sensors, and every other type as
+            // Ralrorex_Luxmeter nodes are drawn as light-level sensors, and every other type as
             // a switchable light or socket.
-            if (NodeLocationObject.Node.Type == Core.NodeType.Microrisc_RControl3)
+            if (NodeLocationObject.Node.Type == Core.NodeType.Ralrorex_Luxmeter)
             {
                 BuildLuxSensor(builder);
             }
@@ -418,7 +418,7 @@ namespace Rentador.Components
         {
             switch (NodeLocationObject.Node.Type)
             {
-                case Core.NodeType.Microrisc_RControl3:
+                case Core.NodeType.Ralrorex_Luxmeter:
                     return "floorplan-lux";
                 default:
                     return "floorplan-light";
@@ -445,7 +445,7 @@ namespace Rentador.Components
         {
             switch (NodeLocationObject.Node.Type)
             {
-                case Core.NodeType.Microrisc_RControl3:
+                case Core.NodeType.Ralrorex_Luxmeter:
                     break;
 
                 default:
@@ -552,7 +552,7 @@ namespace Rentador.Components
 
                             break;
 
-                        case Core.NodeType.Microrisc_RControl3:
+                        case Core.NodeType.Ralrorex_Luxmeter:
                             break;
 
                         default:
@@ -631,7 +631,7 @@ namespace Rentador.Components
                             }
                             break;
 
-                        case Core.NodeType.Microrisc_RControl3:
+                        case Core.NodeType.Ralrorex_Luxmeter:
                             break;
 
                         default:

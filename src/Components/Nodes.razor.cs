@@ -167,9 +167,9 @@ namespace Rentador.Components
                 var typeShown =
                     (node.Type == NodeType.Microrisc_DaliBridge && showMicroDali) ||
                     (node.Type == default(NodeType) && showLux) ||
-                    (node.Type == NodeType.Savee_PowerSwitch && node.ConnectedDevice == default(Device) && showPSLight) ||
-                    (node.Type == NodeType.Savee_PowerSwitch && node.ConnectedDevice == Device.PLUG && showPSPlug) ||
-                    (node.Type == NodeType.Savee_PowerSwitch && node.ConnectedDevice == Device.UNKNOWN && showPSUnknown) ||
+                    (node.Type == NodeType.Ralrorex_PowerSwitch && node.ConnectedDevice == default(Device) && showPSLight) ||
+                    (node.Type == NodeType.Ralrorex_PowerSwitch && node.ConnectedDevice == Device.PLUG && showPSPlug) ||
+                    (node.Type == NodeType.Ralrorex_PowerSwitch && node.ConnectedDevice == Device.UNKNOWN && showPSUnknown) ||
                     (node.Type == NodeType.UNKNOWN && showUnknown);
 
                 if (!typeShown) continue;

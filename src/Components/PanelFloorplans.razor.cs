@@ -319,7 +319,7 @@ namespace Rentador.Components
             ? (controlPanel.Settings.StartupObj != "" ? int.Parse(controlPanel.Settings.StartupObj) : controlPanel.Floorplans.First().Id)
             : 0;
             controlPanel.FloorplanAdded += ControlPanel_FloorplanAdded;
-            controlPanel.FloorplanAdded += ControlPanel_FloorplanRemoved;
+            controlPanel.FloorplanRemoved += ControlPanel_FloorplanRemoved;
         }
 
         protected override void OnParametersSet()
@@ -593,7 +593,7 @@ namespace Rentador.Components
         void IDisposable.Dispose()
         {
             controlPanel.FloorplanAdded -= ControlPanel_FloorplanAdded;
-            controlPanel.FloorplanAdded -= ControlPanel_FloorplanRemoved;
+            controlPanel.FloorplanRemoved -= ControlPanel_FloorplanRemoved;
         }
     }
 }

@@ -9,15 +9,11 @@ using System.Linq;
 
 using NLog;
 
-using JData;
-using JData.Communications;
-using JData.Communications.Devices;
 
 using Rentador.Data;
 using Rentador.HAL;
 using Rentador.SCADA;
 using System.Drawing;
-using Rentador.Data.SQLite;
 
 namespace Rentador.Core
 {
@@ -433,6 +429,10 @@ namespace Rentador.Core
 
 		public void Backup()
 		{
+			foreach (Gateway gateway in this.Gateways)
+			{
+				this.Backup(gateway);
+			}
 		}
 
 		public void Backup(Gateway gateway)
@@ -484,7 +484,7 @@ namespace Rentador.Core
 					{
 						this.halManager.AddCommand(new HalCommand(HalCommandScope.Gateway, CommandName.GET_LUXMETERS_VALUES, gateway));
 					}
-					else if (gateway.Type == GatewayType.Ralrorex)
+					else if (gateway.Type == GatewayType.Mixed)
 					{
 						// Only Luxmeter and Ralrorex gateways are polled here. Other types keep
 						// counting down and being reset, but no command is queued for them.
@@ -536,7 +536,7 @@ namespace Rentador.Core
 			gateway.PingInProgress = true;
 
 			// Any gateway that is not Ralrorex is pinged with a luxmeter read.
-			if (gateway.Type == GatewayType.Ralrorex)
+			if (gateway.Type == GatewayType.Mixed)
 			{
 				this.halManager.AddCommand(new HalCommand(HalCommandScope.Gateway, CommandName.GET_POWERSWITCH_STATE, gateway));
 			}

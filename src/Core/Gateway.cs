@@ -1,6 +1,4 @@
 using Rentador.HAL;
-using Rentador.HAL.Messages;
-using Rentador.Repository;
 using NLog;
 using System;
 using System.Collections;

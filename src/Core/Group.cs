@@ -1,5 +1,4 @@
 using Rentador.HAL;
-using Rentador.Repository;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,4 @@
-using Rentador.GSM;
 using Rentador.HAL;
-using Rentador.Repository;
 using NLog;
 using System;
 using System.Net.Sockets;
@@ -317,9 +315,19 @@ namespace Rentador.Core
         }
 
 
+        /// <summary>
+        /// Built by hand in the style of Gateway.ToJson, at the level it is given.
+        /// </summary>
         public string ToJson(int level)
         {
-            return "";
+            string indent = new(' ', level * 2);
+            string json = $"{indent}{{\r\n";
+            json += $"{indent}  \"Type\": \"Node\",\r\n";
+            json += $"{indent}  \"Name\": \"" + Name + "\",\r\n";
+            json += $"{indent}  \"Number\": {Number}\r\n";
+            json += $"{indent}}}\r\n";
+
+            return json;
         }
     }
 }

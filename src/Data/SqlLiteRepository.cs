@@ -408,8 +408,8 @@ namespace Rentador.Data
                                     Convert.ToInt32(reader["Channel"]),
                                     IPAddress.Parse(reader["IPAddress"].ToString()),
                                     Convert.ToInt32(reader["ConnectionTimeout"]),
-                                    Convert.ToInt32(reader["RefreshTimeout"]),
-                                    Convert.ToInt32(reader["ErrorTimeout"])));
+                                    Convert.ToInt32(reader["ErrorTimeout"]),
+                                    Convert.ToInt32(reader["RefreshTimeout"])));
                         }
                     }
                     await connection.CloseAsync();
@@ -448,8 +448,8 @@ namespace Rentador.Data
                                     Convert.ToInt32(reader["Channel"]),
                                     IPAddress.Parse(reader["IPAddress"].ToString()),
                                     Convert.ToInt32(reader["ConnectionTimeout"]),
-                                    Convert.ToInt32(reader["RefreshTimeout"]),
-                                    Convert.ToInt32(reader["ErrorTimeout"])));
+                                    Convert.ToInt32(reader["ErrorTimeout"]),
+                                    Convert.ToInt32(reader["RefreshTimeout"])));
                         }
                     }
                     connection.Close();
@@ -496,7 +496,7 @@ namespace Rentador.Data
                         // Only luxmeter nodes get an extension row. A node that is changed away
                         // from this type keeps its old extension row, and the readers still join
                         // it.
-                        if (node.Type == NodeType.Microrisc_Luxmeter)
+                        if (node.Type == NodeType.Ralrorex_Luxmeter)
                         {
                             // Upsert on IdNode. The first save after the type becomes luxmeter
                             // inserts the row, and later saves update it. This needs IdNode to be
@@ -535,7 +535,7 @@ namespace Rentador.Data
                     node.Id = Convert.ToInt32(cmd.ExecuteScalar());
                     // This must come after node.Id is set, because the extension row is keyed by
                     // the new id.
-                    if (node.Type == NodeType.Microrisc_Luxmeter)
+                    if (node.Type == NodeType.Ralrorex_Luxmeter)
                     {                                                
                         cmd.CommandText = String.Format("insert into LuxmeterExtension (IdNode,RealMin,RealMax,CalibratedMin,CalibratedMax) values({0},{1},{2},{3},{4})",
                             node.Id, node.RealMin, node.RealMax, node.CalibratedMin, node.CalibratedMax);

@@ -255,13 +255,13 @@ namespace Rentador.HAL
                             }
                             gateway.PingInProgress = false;
                         }
-                        else if (gateway.Type == GatewayType.Savee)
+                        else if (gateway.Type == GatewayType.Mixed)
                         {
                             if (commandInProcess.CommandName == CommandName.SET_POWERSWITCH_STATE)
                             {
                                 try
                                 {
-                                    gateway.SetWaitingAll(NodeType.Savee_PowerSwitch);
+                                    gateway.SetWaitingAll(NodeType.Ralrorex_PowerSwitch);
                                     // The bitmap is taken from the gateway's current node states
                                     // when the command runs, not when it was queued. A queued SET
                                     // therefore sends the latest wanted state.
@@ -282,7 +282,7 @@ namespace Rentador.HAL
                             {
                                 try
                                 {
-                                    gateway.SetWaitingAll(NodeType.Savee_PowerSwitch);
+                                    gateway.SetWaitingAll(NodeType.Ralrorex_PowerSwitch);
                                     MyIqrfRawResponse response = await halWebSocket.ReqPowerSwitchesGetState(gateway, Port, GetTimeout());
                                     if (response != null)
                                     {

@@ -60,7 +60,7 @@ namespace Rentador.HAL
                         List<Gateway> mricGWs = new List<Gateway>();
                         foreach (Node node in group.Nodes)
                         {
-                            if (node.Type == NodeType.Savee_PowerSwitch)
+                            if (node.Type == NodeType.Ralrorex_PowerSwitch)
                             {
                                 if (saveeGWs.FindIndex(g => g.Id == node.Gateway.Id) < 0)
                                 {
@@ -161,7 +161,7 @@ namespace Rentador.HAL
                     }
                     else
                     {
-                        if (gateway.Nodes.FindAll(n => n.Type == NodeType.Savee_PowerSwitch).Count > 0)
+                        if (gateway.Nodes.FindAll(n => n.Type == NodeType.Ralrorex_PowerSwitch).Count > 0)
                         {
                             AddCommand(new HalCommand(HalCommandScope.Gateway, CommandName.SET_POWERSWITCH_STATE, gateway));
                         }

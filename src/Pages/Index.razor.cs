@@ -293,6 +293,8 @@ namespace Rentador.Pages
         private void LoginModal_LoginSucceeded(ClaimsPrincipal newUser)
         {
             user = newUser;
+            // The menu shows the login or logout item for the new user.
+            StateHasChanged();
             // A non-authenticated principal sends the user back to the base page.
             if (!user.Identity.IsAuthenticated)
             {
