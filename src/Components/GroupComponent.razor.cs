@@ -72,6 +72,8 @@ namespace Rentador.Components
         protected override void OnInitialized()
         {
             allNodes = new List<Core.NodeSelect>();
+            filteredAddNodes = new List<Core.NodeSelect>();
+            filteredRemoveNodes = new List<Core.NodeSelect>();
             // The slider's minimum is 10, so a stored value below 10 (for example 0 while off) is
             // shown as 10 rather than falling outside the slider range.
             value = Math.Max(GroupObject.Value, 10);

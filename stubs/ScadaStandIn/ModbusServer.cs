@@ -1,6 +1,7 @@
 // Stand-in for the SCADA system (a server, not rebuilt): a Modbus TCP server on a loopback address that holds
 // holding registers and answers functions 3, 6 and 16 from them.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,6 +13,7 @@ namespace ScadaStandIn
     public class ModbusServer
     {
         private readonly TcpListener listener;
+        private readonly List<TcpClient> clients = new List<TcpClient>();
 
         public ushort[] Registers { get; } = new ushort[65536];
         public Action<string> Log { get; set; } = _ => { };
@@ -31,12 +33,20 @@ namespace ScadaStandIn
                     TcpClient client;
                     try { client = await listener.AcceptTcpClientAsync(); }
                     catch (Exception) { return; }
+                    lock (clients) clients.Add(client);
                     _ = Task.Run(() => Serve(client));
                 }
             });
         }
 
-        public void Stop() => listener.Stop();
+        /// <summary>
+        /// Stops listening and drops the connected clients, as a stopped SCADA does.
+        /// </summary>
+        public void Stop()
+        {
+            listener.Stop();
+            lock (clients) clients.ForEach(c => c.Close());
+        }
 
         private static byte[] BigEndian(int value) => new[] { (byte)(value >> 8), (byte)value };
 
@@ -60,7 +70,7 @@ namespace ScadaStandIn
                         await stream.WriteAsync(frame);
                     }
                 }
-                catch (Exception ex) when (ex is IOException || ex is EndOfStreamException || ex is SocketException)
+                catch (Exception ex) when (ex is IOException || ex is EndOfStreamException || ex is SocketException || ex is ObjectDisposedException)
                 {
                 }
             }
