@@ -53,7 +53,7 @@ namespace Rentador.Components
                 int.TryParse(settings.StartupObj, out int floorplanId);
                 field.OpenComponent<Select<int>>(0);
                 field.AddAttribute(1, "SelectedValue", floorplanId);
-                field.AddAttribute(2, "SelectedValueChanged", EventCallback.Factory.Create<int>(this, value => settings.StartupObj = value.ToString()));
+                field.AddAttribute(2, "SelectedValueChanged", EventCallback.Factory.Create<int>(this, value => settings.StartupObj = value == 0 ? "" : value.ToString()));
                 field.AddAttribute(3, "ChildContent", (RenderFragment)(select =>
                 {
                     AddItem(select, 0, "Žádné");
