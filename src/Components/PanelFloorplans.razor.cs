@@ -572,6 +572,10 @@ namespace Rentador.Components
 
         void ControlPanel_FloorplanRemoved(object sender, EventArgs e)
         {
+            // The deleted plan gives way to the first one left, as at the start.
+            if (((Floorplan)sender).Id == selectedValue)
+                selectedValue = controlPanel.Floorplans.Count > 0 ? controlPanel.Floorplans.First().Id : 0;
+
             InvokeAsync(() => StateHasChanged());
         }
 
