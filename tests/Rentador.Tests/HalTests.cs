@@ -89,6 +89,8 @@ namespace Rentador.Tests
             test.Panel.SetPowerGroup(group, PowerState.ON);
             Assert.True(TestPanel.WaitFor(() => firstNetwork.SwitchesOn.Contains(1) && secondNetwork.SwitchesOn.Contains(5) && firstNetwork.DaliLevels.GetValueOrDefault(10) == 203));
             Assert.False(firstNetwork.DaliLevels.ContainsKey(11));
+            // As a user waits for the cards to show the answer before switching again.
+            Assert.True(TestPanel.WaitFor(() => group.Nodes.All(n => !n.WaitingResponse)));
 
             test.Panel.SetPowerGroup(group, PowerState.OFF);
             Assert.True(TestPanel.WaitFor(() => firstNetwork.SwitchesOn.Count == 0 && secondNetwork.SwitchesOn.Count == 0 && firstNetwork.DaliLevels[10] == 0));
