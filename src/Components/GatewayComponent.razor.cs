@@ -331,7 +331,7 @@ namespace Rentador.Components
                 body.AddAttribute(166, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadBondedNodes));
                 body.AddAttribute(167, "ChildContent", new RenderFragment(button => button.AddMarkupContent(168, "Načíst navázané prvky")));
                 body.CloseComponent();
-                if (GatewayObject.Type == GatewayType.Mixed)
+                if (GatewayObject.Type == GatewayType.Mixed || GatewayObject.Type == GatewayType.Luxmeter)
                 {
                     body.OpenComponent<Button>(169);
                     body.AddAttribute(170, "Disabled", controlPanel.Settings.BlockGatewaysCommunication);

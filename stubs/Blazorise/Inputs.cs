@@ -101,7 +101,7 @@ namespace Blazorise
             b.AddAttribute(4, "type", "number");
             b.AddAttribute(5, "value", Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture));
             b.AddAttribute(6, "min", Convert.ToString(Min, System.Globalization.CultureInfo.InvariantCulture));
-            b.AddAttribute(7, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
+            b.AddAttribute(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
             {
                 if (!Values.TryParse(e.Value, out TValue v)) return Task.CompletedTask;
                 Value = v;
