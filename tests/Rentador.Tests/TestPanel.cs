@@ -23,7 +23,6 @@ namespace Rentador.Tests
         /// </summary>
         public TestPanel(bool blockGateways = true, Action<Settings> settings = null)
         {
-            new JBlazor.NlogConfig { MinLevel = "Error" }.ConfigureNLog();
             Directory.CreateDirectory(Path.Combine(WebRoot, "data/plans"));
             Db = new DbManager(DbFile);
             var stored = Db.LoadSettings();
