@@ -51,9 +51,9 @@ namespace Rentador.HAL
                 await socket.ConnectAsync(new Uri($"ws://{gateway.IPAddress}:{port}"), cts.Token);
                 await socket.SendAsync(Encoding.UTF8.GetBytes(message.ToJsonString()), WebSocketMessageType.Text, true, cts.Token);
 
+                var buffer = new byte[64 * 1024];
                 while (true)
                 {
-                    var buffer = new byte[64 * 1024];
                     var received = new List<byte>();
                     WebSocketReceiveResult result;
                     do

@@ -71,9 +71,20 @@ namespace Blazorise
         }
     }
 
-    /// <summary>Shared parsing of a browser value into TValue.</summary>
+    /// <summary>Shared conversion between browser values and TValue.</summary>
     internal static class Values
     {
+        public static string Text(object value) => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>A handler that parses the browser value, stores it and raises changed; an unparsable value is ignored.</summary>
+        public static EventCallback<ChangeEventArgs> Changed<TValue>(object receiver, Action<TValue> store, EventCallback<TValue> changed) =>
+            EventCallback.Factory.Create<ChangeEventArgs>(receiver, e =>
+            {
+                if (!TryParse(e.Value, out TValue v)) return Task.CompletedTask;
+                store(v);
+                return changed.InvokeAsync(v);
+            });
+
         public static bool TryParse<TValue>(object raw, out TValue value)
         {
             try
@@ -99,14 +110,9 @@ namespace Blazorise
         {
             OpenRoot(b, "input", "form-control");
             b.AddAttribute(4, "type", "number");
-            b.AddAttribute(5, "value", Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture));
-            b.AddAttribute(6, "min", Convert.ToString(Min, System.Globalization.CultureInfo.InvariantCulture));
-            b.AddAttribute(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
-            {
-                if (!Values.TryParse(e.Value, out TValue v)) return Task.CompletedTask;
-                Value = v;
-                return ValueChanged.InvokeAsync(v);
-            }));
+            b.AddAttribute(5, "value", Values.Text(Value));
+            b.AddAttribute(6, "min", Values.Text(Min));
+            b.AddAttribute(7, "oninput", Values.Changed<TValue>(this, v => Value = v, ValueChanged));
             b.CloseElement();
         }
     }
@@ -124,17 +130,12 @@ namespace Blazorise
         {
             OpenRoot(b, "input", "custom-range");
             b.AddAttribute(4, "type", "range");
-            b.AddAttribute(5, "min", Convert.ToString(Min, System.Globalization.CultureInfo.InvariantCulture));
-            b.AddAttribute(6, "max", Convert.ToString(Max, System.Globalization.CultureInfo.InvariantCulture));
-            b.AddAttribute(7, "step", Convert.ToString(Step, System.Globalization.CultureInfo.InvariantCulture));
-            b.AddAttribute(8, "value", Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture));
+            b.AddAttribute(5, "min", Values.Text(Min));
+            b.AddAttribute(6, "max", Values.Text(Max));
+            b.AddAttribute(7, "step", Values.Text(Step));
+            b.AddAttribute(8, "value", Values.Text(Value));
             b.AddAttribute(9, "disabled", Disabled);
-            b.AddAttribute(10, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
-            {
-                if (!Values.TryParse(e.Value, out TValue v)) return Task.CompletedTask;
-                Value = v;
-                return ValueChanged.InvokeAsync(v);
-            }));
+            b.AddAttribute(10, "oninput", Values.Changed<TValue>(this, v => Value = v, ValueChanged));
             b.CloseElement();
         }
     }
@@ -159,12 +160,7 @@ namespace Blazorise
             b.AddAttribute(8, "class", "form-check-input");
             b.AddAttribute(9, "checked", Checked is bool c && c);
             b.AddAttribute(10, "disabled", Disabled);
-            b.AddAttribute(11, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
-            {
-                if (!Values.TryParse(e.Value, out TValue v)) return Task.CompletedTask;
-                Checked = v;
-                return CheckedChanged.InvokeAsync(v);
-            }));
+            b.AddAttribute(11, "onchange", Values.Changed<TValue>(this, v => Checked = v, CheckedChanged));
             b.CloseElement();
             b.AddContent(12, ChildContent);
             b.CloseElement();
@@ -187,13 +183,8 @@ namespace Blazorise
         {
             OpenRoot(b, "select", "custom-select");
             b.AddAttribute(4, "disabled", Disabled);
-            b.AddAttribute(5, "value", Convert.ToString(SelectedValue, System.Globalization.CultureInfo.InvariantCulture));
-            b.AddAttribute(6, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
-            {
-                if (!Values.TryParse(e.Value, out TValue v)) return Task.CompletedTask;
-                SelectedValue = v;
-                return SelectedValueChanged.InvokeAsync(v);
-            }));
+            b.AddAttribute(5, "value", Values.Text(SelectedValue));
+            b.AddAttribute(6, "onchange", Values.Changed<TValue>(this, v => SelectedValue = v, SelectedValueChanged));
             b.OpenComponent<CascadingValue<Select<TValue>>>(7);
             b.AddAttribute(8, "Value", this);
             b.AddAttribute(9, "IsFixed", false);
@@ -211,7 +202,7 @@ namespace Blazorise
         protected override void BuildRenderTree(RenderTreeBuilder b)
         {
             OpenRoot(b, "option");
-            b.AddAttribute(4, "value", Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture));
+            b.AddAttribute(4, "value", Values.Text(Value));
             b.AddAttribute(5, "selected", Select != null && EqualityComparer<TValue>.Default.Equals(Select.SelectedValue, Value));
             b.AddContent(6, ChildContent);
             b.CloseElement();
