@@ -604,8 +604,8 @@ namespace Rentador.Components
         /// </summary>
         protected override void OnInitialized()
         {
-            // The handlers are attached once, to the GatewayObject present at initialisation.
-            // Dispose detaches them from whatever GatewayObject holds at that point.
+            // The handlers are attached once; Gateways keys each component by its gateway, so
+            // GatewayObject stays the same until Dispose detaches them.
             GatewayObject.BondedNodesLoaded += BondedNodesLoaded;
             GatewayObject.ConnectedChanged += Gateway_ConnectedChanged;
             GatewayObject.GatewaySavedToDB += Gateway_GatewaySavedToDB;

@@ -73,6 +73,7 @@ namespace Rentador.Components
 				foreach (Gateway gateway in controlPanel.Gateways)
 				{
 				__builder.OpenComponent<GatewayComponent>(23);
+				__builder.SetKey(gateway);
 				__builder.AddAttribute(24, "GatewayObject", gateway);
 				__builder.AddAttribute(25, "OnShow", (Action<Gateway, bool>)(OnGatewayShow));
 				__builder.AddAttribute(26, "Visibility", GetVisibility(gateway));

@@ -486,7 +486,7 @@ namespace Rentador.Core
 					}
 					else if (gateway.Type == GatewayType.Mixed)
 					{
-						// Only Luxmeter and Ralrorex gateways are polled here. Other types keep
+						// Only Luxmeter and Mixed gateways are polled here. Other types keep
 						// counting down and being reset, but no command is queued for them.
 						this.halManager.AddCommand(new HalCommand(HalCommandScope.Gateway, CommandName.GET_POWERSWITCH_STATE, gateway));
 					}
@@ -535,7 +535,7 @@ namespace Rentador.Core
 		{
 			gateway.PingInProgress = true;
 
-			// Any gateway that is not Ralrorex is pinged with a luxmeter read.
+			// Any gateway that is not Mixed is pinged with a luxmeter read.
 			if (gateway.Type == GatewayType.Mixed)
 			{
 				this.halManager.AddCommand(new HalCommand(HalCommandScope.Gateway, CommandName.GET_POWERSWITCH_STATE, gateway));

@@ -65,5 +65,17 @@ namespace Rentador.Tests
             Assert.Equal(new byte[] { 9 }, g.DataBackup);
             Assert.Equal(new byte[] { 4, 5 }, g.TrModuleBackup);
         }
+
+        [Fact]
+        public void GatewayJsonHoldsTheGatewayAndItsNodes()
+        {
+            var gateway = new Gateway("Hala", GatewayType.Mixed, 52, IPAddress.Parse("127.0.0.9"));
+            gateway.Nodes.Add(new Node("PS1", NodeType.Ralrorex_PowerSwitch, 1, gateway));
+            gateway.Nodes.Add(new Node("LUX1", NodeType.Ralrorex_Luxmeter, 18, gateway));
+
+            var json = System.Text.Json.Nodes.JsonNode.Parse(gateway.ToJson(0));
+            Assert.Equal(("Hala", 52, "127.0.0.9"), ((string)json["Name"], (int)json["Channel"], (string)json["IPAddress"]));
+            Assert.Equal(new[] { "PS1:1", "LUX1:18" }, json["Nodes"].AsArray().Select(n => $"{n["Name"]}:{n["Number"]}"));
+        }
     }
 }

@@ -112,6 +112,39 @@ namespace Rentador.Tests
         }
 
         [Fact]
+        public void AutomaticGroupStepsWithTheLuxmetersUntilPaused()
+        {
+            var (lights, lightNetwork) = LoadNodes("127.0.0.28", "dali:10");
+            var (sensors, luxNetwork) = LoadNodes("127.0.0.29", "lux:20", GatewayType.Luxmeter);
+            var lux = Number(sensors, 20);
+            lux.RealMin = 0; lux.RealMax = 1000; lux.CalibratedMin = 0; lux.CalibratedMax = 100;
+            test.Panel.SaveNode(lux);
+            var group = new Group(0, "Auto", "", PowerState.ON, 50, 1, -1, 20, 30);
+            test.Panel.AddGroup(group);
+            test.Panel.AddToGroup(group, Number(lights, 10));
+            test.Panel.AddToGroup(group, lux);
+            void Round(int value, int level)
+            {
+                test.Panel.GetLuxValues(sensors);
+                Assert.True(TestPanel.WaitFor(() => group.Value == value && lightNetwork.DaliLevels.GetValueOrDefault(10) == level));
+                Assert.True(TestPanel.WaitFor(() => group.Nodes.All(n => !n.WaitingResponse)));
+            }
+
+            // 400 lx reads as 40 %, above the band 20–30.
+            Round(40, 101);
+            Round(30, 76);
+            lock (luxNetwork) luxNetwork.Lux[20] = 100;
+            Round(40, 101);
+
+            test.Panel.Settings.PauseAutoRegulation = true;
+            test.Panel.SaveSettings();
+            var round = lux.Guid;
+            test.Panel.GetLuxValues(sensors);
+            Assert.True(TestPanel.WaitFor(() => lux.Guid != round));
+            Assert.Equal(40, group.Value);
+        }
+
+        [Fact]
         public void BackupIsStoredAndRestoredToTheGateway()
         {
             var (gateway, network) = LoadNodes("127.0.0.26", "switch:1 channel:61");

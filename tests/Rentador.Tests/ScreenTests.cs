@@ -7,6 +7,7 @@ using Bunit;
 using JBlazor;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Server;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,6 +30,7 @@ namespace Rentador.Tests
             JSInterop.Mode = JSRuntimeMode.Loose;
             Services.AddBlazorise(options => options.ChangeTextOnKeyPress = true);
             Services.AddSingleton(test.Panel);
+            Services.AddSingleton(test.Db);
             Services.AddSingleton(notifications);
         }
 
@@ -98,6 +100,35 @@ namespace Rentador.Tests
             Assert.Equal("BAC", Order());
         }
 
+        [Fact]
+        public void GatewayCardsKeepTheirGatewayAfterARename()
+        {
+            test.Panel.Settings.BlockGatewaysCommunication = false;
+            test.Panel.SaveSettings();
+            var standIn = GatewayStandIn.Program.Start("127.0.0.43", GatewayStandIn.GatewayNetwork.Parse(new[] { "lux:1" }));
+            try
+            {
+                test.Panel.AddGateway(new Gateway("Luxmetry", GatewayType.Luxmeter, 0, IPAddress.Parse("127.0.0.43")));
+                test.Panel.AddGateway(new Gateway("Zzz", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.44")));
+                var cut = Render<Gateways>();
+                cut.Find(".card-header:contains('Zzz')").Click();
+                cut.Find("input[placeholder='Název brány...']").Input("Bbb");
+                cut.Find("input[placeholder='Název brány...']").KeyUp();
+                cut.Find("button:contains('Uložit')").Click();
+                Assert.Equal("Bbb", test.Panel.Gateways[0].Name);
+
+                cut.Find(".card-header:contains('Luxmetry')").Click();
+                cut.Find(".card:contains('Luxmetry') button:contains('Brány')").Click();
+                cut.WaitForAssertion(() => Assert.DoesNotContain("Probíhá ověření stavu brány", cut.Markup), System.TimeSpan.FromSeconds(10));
+                Assert.Contains("PŘIPOJENO", cut.Find(".card:contains('Luxmetry') .card-header").TextContent);
+                Assert.Contains("Kanál: 52", cut.Find(".card:contains('Luxmetry') .card-header").TextContent);
+            }
+            finally
+            {
+                standIn.StopAsync().Wait();
+            }
+        }
+
         /// <summary>
         /// The web root of the test panel, for the floorplan screen.
         /// </summary>
@@ -111,13 +142,21 @@ namespace Rentador.Tests
             public Microsoft.Extensions.FileProviders.IFileProvider ContentRootFileProvider { get; set; }
         }
 
-        [Fact]
-        public void DeletingAPlanSelectsAnother()
+        /// <summary>
+        /// The services and browser calls the plan screen needs.
+        /// </summary>
+        private void UsePlans()
         {
             System.IO.File.Copy("../../../../../src/wwwroot/data/noimage.png", System.IO.Path.Combine(test.WebRoot, "data/noimage.png"));
             Services.AddSingleton<Microsoft.AspNetCore.Hosting.IHostingEnvironment>(new WebRoot { WebRootPath = test.WebRoot });
             Services.AddScoped<BrowserResizeService>();
             JSInterop.Setup<int[]>("getCanvasSize", _ => true).SetResult(new[] { 800, 600 });
+        }
+
+        [Fact]
+        public void DeletingAPlanSelectsAnother()
+        {
+            UsePlans();
             test.Panel.AddFloorplan(new Floorplan("Přízemí", "", ""));
             test.Panel.AddFloorplan(new Floorplan("Patro", "", ""));
 
@@ -130,6 +169,69 @@ namespace Rentador.Tests
 
             cut.WaitForAssertion(() => Assert.Equal("Patro", plan.Instance.FloorplanObject?.Name));
             Assert.Equal("Patro", Assert.Single(test.Restart().Floorplans).Name);
+        }
+
+        [Fact]
+        public void NodesArePlacedMovedAndSwitchedOnAPlan()
+        {
+            UsePlans();
+            test.Panel.Settings.BlockGatewaysCommunication = false;
+            test.Panel.SaveSettings();
+            var network = GatewayStandIn.GatewayNetwork.Parse(new[] { "switch:1" });
+            var standIn = GatewayStandIn.Program.Start("127.0.0.45", network);
+            try
+            {
+                var gateway = new Gateway("GW", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.45"));
+                gateway.Nodes.Add(new Node("Světlo", NodeType.Ralrorex_PowerSwitch, 1, gateway));
+                test.Panel.AddGateway(gateway);
+                var plan = new Floorplan("Přízemí", "", "");
+                test.Panel.AddFloorplan(plan);
+                var cut = Render<PanelFloorplans>(p => p.Add(f => f.ShowGroups, false));
+                System.Drawing.PointF Stored() => Assert.Single(test.Db.LoadNodeIds(plan)).Value;
+
+                cut.Find(".floorplan-right-panel-btn:contains('Přidat prvek')").Click();
+                cut.Find(".modal tbody tr").Click();
+                cut.Find(".modal button:contains('Přidat vybrané')").Click();
+                var placed = Stored();
+                Assert.Equal(placed, Assert.Single(plan.Nodes).Location);
+
+                cut.Find(".floorplan-light").MouseDown(new MouseEventArgs { ScreenX = 100, ScreenY = 100 });
+                cut.Find("div[style*='z-index: 1000']").MouseMove(new MouseEventArgs { ScreenX = 130, ScreenY = 80 });
+                cut.Find(".floorplan-light").MouseUp();
+                cut.Find(".floorplan-right-panel-btn:contains('Uzamknout rozmístění')").Click();
+                Assert.True(Stored().X > placed.X && Stored().Y < placed.Y);
+
+                var touch = new TouchEventArgs { Touches = new[] { new TouchPoint { ScreenX = 10, ScreenY = 10 } } };
+                cut.Find(".floorplan-light").TouchStart(touch);
+                cut.Find(".floorplan-light").TouchEnd();
+                Assert.True(TestPanel.WaitFor(() => network.SwitchesOn.Contains(1)));
+            }
+            finally
+            {
+                standIn.StopAsync().Wait();
+            }
+        }
+
+        [Fact]
+        public void BulkRenameNamesTheNodesByTheMask()
+        {
+            var gateway = new Gateway("GW", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.46"));
+            foreach (var (hwpid, number) in new[] { ("0F.6E", 1), ("1F.6E", 7), ("00.00", 9) })
+                gateway.Nodes.Add(new Node(0, hwpid, NodeType.UNKNOWN, "x", number, gateway, "", 20, Device.LIGHT, 100));
+            test.Panel.AddGateway(gateway);
+            var cut = Render<Gateways>();
+            cut.Find(".card-header:contains('GW')").Click();
+            string[] Rename(string mask)
+            {
+                cut.Find("button:contains('Hromadné přejmenování prvků')").Click();
+                cut.Find("input[placeholder='Zadej masku']").Input(mask);
+                cut.Find(".modal button:contains('Přejmenovat')").Click();
+                cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".modal")));
+                return test.Db.LoadGateways().Single().Nodes.OrderBy(n => n.Number).Select(n => n.Name).ToArray();
+            }
+
+            Assert.Equal(new[] { "S-PS-1", "S-LUX-7", "S-UNKN-9" }, Rename("S-{TYPE}-{NUM}"));
+            Assert.Equal(new[] { "1 Světlo", "7 Lux", "9 ?" }, Rename("{NUM} {TYPE:Světlo|Lux|D|MD|T|?}"));
         }
 
         [Fact]
