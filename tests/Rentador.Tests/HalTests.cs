@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using GatewayStandIn;
-using Microsoft.AspNetCore.Builder;
 using Rentador.Core;
 using Xunit;
 
@@ -15,15 +14,6 @@ namespace Rentador.Tests
     public sealed class HalTests : IDisposable
     {
         private readonly TestPanel test = new TestPanel(blockGateways: false);
-        private readonly List<WebApplication> gateways = new();
-
-        private WebApplication Serve(string ip, GatewayNetwork network)
-        {
-            var app = GatewayStandIn.Program.Start(ip, network);
-            gateways.Add(app);
-            return app;
-        }
-
         /// <summary>
         /// A gateway added in "Brány" with its bonded nodes and their HWPIDs, as "Načíst navázané
         /// prvky" and "Načíst HWPID prvků" load them.
@@ -31,7 +21,7 @@ namespace Rentador.Tests
         private (Gateway Gateway, GatewayNetwork Network) LoadNodes(string ip, string specs, GatewayType type = GatewayType.Mixed)
         {
             var network = GatewayNetwork.Parse(specs.Split(' '));
-            Serve(ip, network);
+            test.Serve(ip, network);
             var gateway = new Gateway("GW " + ip, type, 0, IPAddress.Parse(ip));
             test.Panel.AddGateway(gateway);
             test.Panel.LoadBondedNodes(gateway);
@@ -173,7 +163,7 @@ namespace Rentador.Tests
             var (gateway, _) = LoadNodes("127.0.0.27", "switch:1");
             Assert.True(TestPanel.WaitFor(() => gateway.Connected));
 
-            gateways.Single().StopAsync().Wait();
+            test.StandIns.Single().StopAsync().Wait();
             test.Panel.PingGateway(gateway);
             Assert.True(TestPanel.WaitFor(() => !gateway.PingInProgress));
             Assert.False(gateway.Connected);
@@ -183,8 +173,6 @@ namespace Rentador.Tests
         public void Dispose()
         {
             test.Dispose();
-            foreach (var app in gateways)
-                app.StopAsync().Wait();
         }
     }
 }

@@ -105,28 +105,21 @@ namespace Rentador.Tests
         {
             test.Panel.Settings.BlockGatewaysCommunication = false;
             test.Panel.SaveSettings();
-            var standIn = GatewayStandIn.Program.Start("127.0.0.43", GatewayStandIn.GatewayNetwork.Parse(new[] { "lux:1" }));
-            try
-            {
-                test.Panel.AddGateway(new Gateway("Luxmetry", GatewayType.Luxmeter, 0, IPAddress.Parse("127.0.0.43")));
-                test.Panel.AddGateway(new Gateway("Zzz", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.44")));
-                var cut = Render<Gateways>();
-                cut.Find(".card-header:contains('Zzz')").Click();
-                cut.Find("input[placeholder='Název brány...']").Input("Bbb");
-                cut.Find("input[placeholder='Název brány...']").KeyUp();
-                cut.Find("button:contains('Uložit')").Click();
-                Assert.Equal("Bbb", test.Panel.Gateways[0].Name);
+            test.Serve("127.0.0.43", GatewayStandIn.GatewayNetwork.Parse(new[] { "lux:1" }));
+            test.Panel.AddGateway(new Gateway("Luxmetry", GatewayType.Luxmeter, 0, IPAddress.Parse("127.0.0.43")));
+            test.Panel.AddGateway(new Gateway("Zzz", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.44")));
+            var cut = Render<Gateways>();
+            cut.Find(".card-header:contains('Zzz')").Click();
+            cut.Find("input[placeholder='Název brány...']").Input("Bbb");
+            cut.Find("input[placeholder='Název brány...']").KeyUp();
+            cut.Find("button:contains('Uložit')").Click();
+            Assert.Equal("Bbb", test.Panel.Gateways[0].Name);
 
-                cut.Find(".card-header:contains('Luxmetry')").Click();
-                cut.Find(".card:contains('Luxmetry') button:contains('Brány')").Click();
-                cut.WaitForAssertion(() => Assert.DoesNotContain("Probíhá ověření stavu brány", cut.Markup), System.TimeSpan.FromSeconds(10));
-                Assert.Contains("PŘIPOJENO", cut.Find(".card:contains('Luxmetry') .card-header").TextContent);
-                Assert.Contains("Kanál: 52", cut.Find(".card:contains('Luxmetry') .card-header").TextContent);
-            }
-            finally
-            {
-                standIn.StopAsync().Wait();
-            }
+            cut.Find(".card-header:contains('Luxmetry')").Click();
+            cut.Find(".card:contains('Luxmetry') button:contains('Brány')").Click();
+            cut.WaitForAssertion(() => Assert.DoesNotContain("Probíhá ověření stavu brány", cut.Markup), System.TimeSpan.FromSeconds(10));
+            Assert.Contains("PŘIPOJENO", cut.Find(".card:contains('Luxmetry') .card-header").TextContent);
+            Assert.Contains("Kanál: 52", cut.Find(".card:contains('Luxmetry') .card-header").TextContent);
         }
 
         /// <summary>
@@ -177,39 +170,31 @@ namespace Rentador.Tests
             UsePlans();
             test.Panel.Settings.BlockGatewaysCommunication = false;
             test.Panel.SaveSettings();
-            var network = GatewayStandIn.GatewayNetwork.Parse(new[] { "switch:1" });
-            var standIn = GatewayStandIn.Program.Start("127.0.0.45", network);
-            try
-            {
-                var gateway = new Gateway("GW", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.45"));
-                gateway.Nodes.Add(new Node("Světlo", NodeType.Ralrorex_PowerSwitch, 1, gateway));
-                test.Panel.AddGateway(gateway);
-                var plan = new Floorplan("Přízemí", "", "");
-                test.Panel.AddFloorplan(plan);
-                var cut = Render<PanelFloorplans>(p => p.Add(f => f.ShowGroups, false));
-                System.Drawing.PointF Stored() => Assert.Single(test.Db.LoadNodeIds(plan)).Value;
+            var network = test.Serve("127.0.0.45", GatewayStandIn.GatewayNetwork.Parse(new[] { "switch:1" }));
+            var gateway = new Gateway("GW", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.45"));
+            gateway.Nodes.Add(new Node("Světlo", NodeType.Ralrorex_PowerSwitch, 1, gateway));
+            test.Panel.AddGateway(gateway);
+            var plan = new Floorplan("Přízemí", "", "");
+            test.Panel.AddFloorplan(plan);
+            var cut = Render<PanelFloorplans>(p => p.Add(f => f.ShowGroups, false));
+            System.Drawing.PointF Stored() => Assert.Single(test.Db.LoadNodeIds(plan)).Value;
 
-                cut.Find(".floorplan-right-panel-btn:contains('Přidat prvek')").Click();
-                cut.Find(".modal tbody tr").Click();
-                cut.Find(".modal button:contains('Přidat vybrané')").Click();
-                var placed = Stored();
-                Assert.Equal(placed, Assert.Single(plan.Nodes).Location);
+            cut.Find(".floorplan-right-panel-btn:contains('Přidat prvek')").Click();
+            cut.Find(".modal tbody tr").Click();
+            cut.Find(".modal button:contains('Přidat vybrané')").Click();
+            var placed = Stored();
+            Assert.Equal(placed, Assert.Single(plan.Nodes).Location);
 
-                cut.Find(".floorplan-light").MouseDown(new MouseEventArgs { ScreenX = 100, ScreenY = 100 });
-                cut.Find("div[style*='z-index: 1000']").MouseMove(new MouseEventArgs { ScreenX = 130, ScreenY = 80 });
-                cut.Find(".floorplan-light").MouseUp();
-                cut.Find(".floorplan-right-panel-btn:contains('Uzamknout rozmístění')").Click();
-                Assert.True(Stored().X > placed.X && Stored().Y < placed.Y);
+            cut.Find(".floorplan-light").MouseDown(new MouseEventArgs { ScreenX = 100, ScreenY = 100 });
+            cut.Find("div[style*='z-index: 1000']").MouseMove(new MouseEventArgs { ScreenX = 130, ScreenY = 80 });
+            cut.Find(".floorplan-light").MouseUp();
+            cut.Find(".floorplan-right-panel-btn:contains('Uzamknout rozmístění')").Click();
+            Assert.True(Stored().X > placed.X && Stored().Y < placed.Y);
 
-                var touch = new TouchEventArgs { Touches = new[] { new TouchPoint { ScreenX = 10, ScreenY = 10 } } };
-                cut.Find(".floorplan-light").TouchStart(touch);
-                cut.Find(".floorplan-light").TouchEnd();
-                Assert.True(TestPanel.WaitFor(() => network.SwitchesOn.Contains(1)));
-            }
-            finally
-            {
-                standIn.StopAsync().Wait();
-            }
+            var touch = new TouchEventArgs { Touches = new[] { new TouchPoint { ScreenX = 10, ScreenY = 10 } } };
+            cut.Find(".floorplan-light").TouchStart(touch);
+            cut.Find(".floorplan-light").TouchEnd();
+            Assert.True(TestPanel.WaitFor(() => network.SwitchesOn.Contains(1)));
         }
 
         [Fact]

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using GatewayStandIn;
+using Microsoft.AspNetCore.Builder;
 using Rentador.Core;
 using Rentador.Data;
 using Rentador.HAL;
@@ -17,6 +20,7 @@ namespace Rentador.Tests
         public DbManager Db { get; }
         public HalManager Hal { get; private set; }
         public ControlPanel Panel { get; private set; }
+        public List<WebApplication> StandIns { get; } = new();
 
         /// <summary>
         /// With blockGateways the settings block all gateway traffic before the panel starts.
@@ -44,6 +48,15 @@ namespace Rentador.Tests
         }
 
         /// <summary>
+        /// Serves the network from a gateway stand-in on ip:1338 until Dispose.
+        /// </summary>
+        public GatewayNetwork Serve(string ip, GatewayNetwork network)
+        {
+            StandIns.Add(GatewayStandIn.Program.Start(ip, network));
+            return network;
+        }
+
+        /// <summary>
         /// Polls until the condition holds; false after the timeout.
         /// </summary>
         public static bool WaitFor(Func<bool> condition, int ms = 10000)
@@ -60,6 +73,8 @@ namespace Rentador.Tests
         public void Dispose()
         {
             Panel?.Dispose();
+            foreach (var app in StandIns)
+                app.StopAsync().Wait();
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }
