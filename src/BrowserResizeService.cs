@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.JSInterop;
 
@@ -15,9 +16,10 @@ namespace Rentador
         [JSInvokable("OnBrowserResize")]
         public async Task OnBrowserResize()
         {
-            // With no subscribers the event is null, so the call does nothing.
+            // With no subscribers the event is null, so the call does nothing. Every subscriber's
+            // task is awaited, not only the last one's.
             if (OnResize != null)
-                await OnResize.Invoke();
+                await Task.WhenAll(OnResize.GetInvocationList().Select(handler => ((Func<Task>)handler)()));
         }
     }
 }

@@ -214,12 +214,13 @@ namespace Rentador
                 app.UseHsts();
             }
 
-            // Any request path containing "/Identity" is rewritten to the root before static files
-            // and routing run. This makes the default Identity UI pages unreachable directly.
+            // Any request path containing "/Identity", in any letter case as routing matches it, is
+            // rewritten to the root before static files and routing run. This makes the default
+            // Identity UI pages unreachable directly.
             app.Use(async (context, next) =>
             {
                 string path = context.Request.Path.Value;
-                if (path.Contains("/Identity"))
+                if (path.Contains("/Identity", StringComparison.OrdinalIgnoreCase))
                     context.Request.Path = "/";
 
                 await next();

@@ -85,6 +85,13 @@ namespace Rentador.Components
 
     private string planFileNoImage = "data/noimage.png";
 
+    private DotNetObjectReference<BrowserResizeService> resizeReference;
+
+    /// <summary>
+    /// The floorplan whose NodesChanged and GroupsChanged handlers point at this component.
+    /// </summary>
+    private Floorplan subscribedFloorplan;
+
     /// <summary>
     /// Finger distance at the previous pinch step. It is 0 outside a gesture.
     /// </summary>
@@ -446,8 +453,8 @@ namespace Rentador.Components
            foreach (var group in FloorplanObject.Groups)
            {
            // A group with a DALI device shows when showGroupDali is set. Any other group shows
-           // when showGroupPS is set.
-           if ((group.Group.ContainsDali && showGroupDali) || (!group.Group.ContainsDali && showGroupPS))
+           // when showGroupPS is set. A group controlled by luxmeters also needs showGroupAuto.
+           if (((group.Group.ContainsDali && showGroupDali) || (!group.Group.ContainsDali && showGroupPS)) && (group.Group.Auto != 1 || showGroupAuto))
 
          {
              __builder.OpenComponent<Rentador.Components.GroupLocationComponent>(185);
@@ -553,7 +560,7 @@ namespace Rentador.Components
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(235, "\r\n ");
         __builder2.OpenComponent<Blazorise.ModalContent>(236);
-        __builder2.AddAttribute(237, "IsCentered", "true");
+        __builder2.AddAttribute(237, "IsCentered", true);
         __builder2.AddAttribute(238, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Blazorise.ModalSize>(Blazorise.ModalSize.ExtraLarge));
         __builder2.AddAttribute(239, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
           __builder3.OpenComponent<Blazorise.ModalHeader>(240);
@@ -702,7 +709,7 @@ namespace Rentador.Components
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(324, "\r\n ");
         __builder2.OpenComponent<Blazorise.ModalContent>(325);
-        __builder2.AddAttribute(326, "IsCentered", "true");
+        __builder2.AddAttribute(326, "IsCentered", true);
         __builder2.AddAttribute(327, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Blazorise.ModalSize>(Blazorise.ModalSize.ExtraLarge));
         __builder2.AddAttribute(328, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
           __builder3.OpenComponent<Blazorise.ModalHeader>(329);
@@ -842,7 +849,7 @@ namespace Rentador.Components
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(413, "\r\n ");
         __builder2.OpenComponent<Blazorise.ModalContent>(414);
-        __builder2.AddAttribute(415, "IsCentered", "true");
+        __builder2.AddAttribute(415, "IsCentered", true);
         __builder2.AddAttribute(416, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Blazorise.ModalSize>(Blazorise.ModalSize.ExtraLarge));
         __builder2.AddAttribute(417, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
           __builder3.OpenComponent<Blazorise.ModalHeader>(418);
@@ -957,7 +964,7 @@ namespace Rentador.Components
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(481, "\r\n ");
         __builder2.OpenComponent<Blazorise.ModalContent>(482);
-        __builder2.AddAttribute(483, "IsCentered", "true");
+        __builder2.AddAttribute(483, "IsCentered", true);
         __builder2.AddAttribute(484, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Blazorise.ModalSize>(Blazorise.ModalSize.ExtraLarge));
         __builder2.AddAttribute(485, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
           __builder3.OpenComponent<Blazorise.ModalHeader>(486);
@@ -1108,6 +1115,21 @@ namespace Rentador.Components
     }
     protected override void OnParametersSet()
     {
+        if (subscribedFloorplan != FloorplanObject)
+        {
+            if (subscribedFloorplan != null)
+            {
+                subscribedFloorplan.NodesChanged -= Floorplan_NodesChanged;
+                subscribedFloorplan.GroupsChanged -= Floorplan_GroupsChanged;
+            }
+            if (FloorplanObject != null)
+            {
+                FloorplanObject.NodesChanged += Floorplan_NodesChanged;
+                FloorplanObject.GroupsChanged += Floorplan_GroupsChanged;
+            }
+            subscribedFloorplan = FloorplanObject;
+        }
+
         if (FloorplanObject != null)
         {
             // Existence is checked against the physical folder under the web root. The image src
@@ -1149,15 +1171,16 @@ namespace Rentador.Components
 
         PreventRender = false;
 
-        jsRuntime.InvokeVoidAsync("RegisterHelper", DotNetObjectReference.Create(browserResizeService));
+        resizeReference = DotNetObjectReference.Create(browserResizeService);
+        jsRuntime.InvokeVoidAsync("RegisterHelper", resizeReference);
         jsRuntime.InvokeVoidAsync("StopTouch", "floorplan-img");
         // The service outlives this component, so the handler is removed again in Dispose.
         browserResizeService.OnResize += Browser_OnResize;
 
         if (FloorplanObject != null)
         {
-            // Subscribed only for the FloorplanObject present at initialization. Dispose removes
-            // the handlers from whatever FloorplanObject is set at that time.
+            // Subscribed for the FloorplanObject present at initialization. OnParametersSet moves
+            // the handlers when the parent passes another one, and Dispose removes them.
             FloorplanObject.NodesChanged += Floorplan_NodesChanged;
             FloorplanObject.GroupsChanged += Floorplan_GroupsChanged;
             planFile = File.Exists(Path.Combine(folderWebPlans, FloorplanObject.File)) ? Path.Combine("data/plans", FloorplanObject.File) : planFileNoImage;
@@ -1166,6 +1189,7 @@ namespace Rentador.Components
         {
             planFile = planFileNoImage;
         }
+        subscribedFloorplan = FloorplanObject;
         planOriginalSize = GetSize(planFile);
         // Runs with the 100 x 100 defaults, before the real canvas size is known. The first render
         // then measures and refits.
@@ -1749,7 +1773,8 @@ namespace Rentador.Components
     /// </summary>
     void IDisposable.Dispose()
     {
-        jsRuntime.InvokeVoidAsync("RemoveResizeEvent", DotNetObjectReference.Create(browserResizeService));
+        jsRuntime.InvokeVoidAsync("RemoveResizeEvent", resizeReference);
+        resizeReference.Dispose();
 
         browserResizeService.OnResize -= Browser_OnResize;
         if (FloorplanObject != null)

@@ -457,7 +457,7 @@ namespace Rentador.Components
                 modal.CloseComponent();
                 modal.AddMarkupContent(261, "\r\n ");
                 modal.OpenComponent<ModalContent>(262);
-                modal.AddAttribute(263, "IsCentered", "true");
+                modal.AddAttribute(263, "IsCentered", true);
                 modal.AddAttribute(264, "ChildContent", new RenderFragment(content =>
                 {
                     content.OpenComponent<ModalHeader>(265);
@@ -531,7 +531,7 @@ namespace Rentador.Components
                 modal.CloseComponent();
                 modal.AddMarkupContent(310, "\r\n ");
                 modal.OpenComponent<ModalContent>(311);
-                modal.AddAttribute(312, "IsCentered", "true");
+                modal.AddAttribute(312, "IsCentered", true);
                 modal.AddAttribute(313, "ChildContent", new RenderFragment(content =>
                 {
                     content.OpenComponent<ModalHeader>(314);
@@ -681,8 +681,8 @@ namespace Rentador.Components
                 {4, "PB" }
             };
 
-            //renaming with {TYPE:...} type masking
-            if (bulkName.Contains("TYPE:"))
+            //renaming with {TYPE:...} type masking, when "{TYPE:" has a closing "}" after it
+            if (bulkName.Contains("{TYPE:") && bulkName.IndexOf("}", bulkName.IndexOf("{TYPE:")) > 0)
             {
                 // The mask is the text from the first "{TYPE:" up to, but not including, the next
                 // "}". For the name mask "S-{TYPE:a|b|c|d|e|f}-{NUM}", typeMask is
@@ -720,7 +720,7 @@ namespace Rentador.Components
             }
             else //renaming without type masking
             {
-                // This branch handles masks without "TYPE:". It substitutes only the plain {TYPE}
+                // This branch handles masks without a whole "{TYPE:...}". It substitutes only the plain {TYPE}
                 // placeholder with the default abbreviations. A mask with no placeholders gives
                 // every node the same name.
                 foreach (var node in GatewayObject.Nodes)

@@ -146,9 +146,8 @@ namespace Rentador.Components
 
 		private void AddGateway()
 		{
-			// The name gets a timestamp so repeated adds stay distinguishable; "hh" is the 12-hour
-			// clock, so 09:05:07 and 21:05:07 on one day give the same name.
-			Gateway newGateway = new Gateway($"Nová brána ({DateTime.Now.ToString("yyyyMMdd_hhmmss")})", GatewayType.Mixed, -1, IPAddress.Parse("169.254.0.1"));
+			// The name gets a timestamp, on the 24-hour clock, so repeated adds stay distinguishable.
+			Gateway newGateway = new Gateway($"Nová brána ({DateTime.Now.ToString("yyyyMMdd_HHmmss")})", GatewayType.Mixed, -1, IPAddress.Parse("169.254.0.1"));
 			controlPanel.AddGateway(newGateway);
 		}
 

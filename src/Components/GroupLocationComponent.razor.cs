@@ -158,10 +158,11 @@ namespace Rentador.Components
         private void Group_OnMouseUp(MouseEventArgs e)
         {
             // A release only ends the press when a press is active and the primary button is the
-            // one released; if no press is active the flag stays false.
+            // one released; a release with no press active commits nothing.
+            bool pressed = isMouseDown;
             isMouseDown = isMouseDown ? e.Button != 0 : isMouseDown;
 
-            if (!isMouseDown)
+            if (pressed && !isMouseDown)
             {
                 if (EditMode)
                 {
@@ -230,8 +231,9 @@ namespace Rentador.Components
 
         private void GroupOn_OnMouseUp(MouseEventArgs e)
         {
+            bool pressed = isMouseDown;
             isMouseDown = isMouseDown ? e.Button != 0 : isMouseDown;
-            if (!isMouseDown)
+            if (pressed && !isMouseDown)
             {
                 GroupLocationObject.Group.Power = PowerState.ON;
                 controlPanel.SetPowerGroup(GroupLocationObject.Group, PowerState.ON);
@@ -257,9 +259,10 @@ namespace Rentador.Components
 
         private void GroupOff_OnMouseUp(MouseEventArgs e)
         {
+            bool pressed = isMouseDown;
             isMouseDown = isMouseDown ? e.Button != 0 : isMouseDown;
 
-            if (!isMouseDown)
+            if (pressed && !isMouseDown)
             {
                 // A press that started on the value button and ends over the off button finishes a
                 // brightness slide, so it commits the value instead of switching off.

@@ -45,7 +45,7 @@ namespace Rentador.Components
                 modal.CloseComponent();
                 modal.AddMarkupContent(3, "\r\n ");
                 modal.OpenComponent<ModalContent>(4);
-                modal.AddAttribute(5, "IsCentered", "true");
+                modal.AddAttribute(5, "IsCentered", true);
                 modal.AddAttribute(6, "Class", "login");
                 modal.AddAttribute(7, "ChildContent", (RenderFragment)(content =>
                 {
@@ -219,8 +219,9 @@ namespace Rentador.Components
         [Inject]
         private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
         /// <summary>
-        /// Verifies the credentials with CheckPasswordAsync and sets the circuit's authentication
-        /// state directly. An unknown user name and a wrong password lead to the same error and log
+        /// Verifies the credentials with CheckPasswordSignInAsync, which refuses a locked or not
+        /// allowed account and counts failed attempts towards lockout, and sets the circuit's
+        /// authentication state directly. An unknown user name and a wrong password lead to the same error and log
         /// message, so the two cases cannot be told apart.
         /// </summary>
         private async void Login()
@@ -232,7 +233,7 @@ namespace Rentador.Components
 
             // Short-circuit evaluation means the password is checked only when FindByNameAsync
             // found a user. A null user counts as a failure.
-            Boolean success = (user != null && await signInManager.UserManager.CheckPasswordAsync(user, password)) ? true : false;
+            Boolean success = (user != null && (await signInManager.CheckPasswordSignInAsync(user, password, true)).Succeeded) ? true : false;
 
             // Both fields are cleared on success and on failure, so the entered password does not
             // stay in component state.

@@ -206,7 +206,12 @@ namespace Rentador.Components
             proc.StartInfo.Arguments = "-c \" " + command + " \"";
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.RedirectStandardOutput = true;
+            // The output is read and dropped, so a full pipe never blocks the command, and the
+            // process object is released when the command exits.
+            proc.EnableRaisingEvents = true;
+            proc.Exited += (sender, e) => proc.Dispose();
             proc.Start();
+            proc.BeginOutputReadLine();
         }
 
         /// <summary>

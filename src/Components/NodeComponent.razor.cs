@@ -145,8 +145,8 @@ namespace Rentador.Components
                     column.AddAttribute(7, "ChildContent", (RenderFragment)(text =>
                     {
                         text.AddContent(8, NodeObject.Name);
-                        // The spinner appears only when the last HAL command this component saw
-                        // was GET_HWPID and a command for this node is still queued or running.
+                        // The spinner appears only when the last HAL command for this node was
+                        // GET_HWPID and it is still queued or running.
                         if (commandState > 0 && commandName == CommandName.GET_HWPID)
                         {
                             text.AddMarkupContent(9, "<div class=\"spinner-border\" role=\"status\" style=\"height:1rem;width:1rem;\"><span class=\"sr-only\">Loading...</span></div>");
@@ -459,7 +459,7 @@ namespace Rentador.Components
                 modal.OpenComponent<ModalBackdrop>(3);
                 modal.CloseComponent();
                 modal.OpenComponent<ModalContent>(4);
-                modal.AddAttribute(5, "IsCentered", "true");
+                modal.AddAttribute(5, "IsCentered", true);
                 modal.AddAttribute(6, "ChildContent", (RenderFragment)(content =>
                 {
                     content.OpenComponent<ModalHeader>(7);
@@ -966,16 +966,15 @@ namespace Rentador.Components
 
         void ControlPanel_HalCommandAdded(object sender, EventArgs e)
         {
-            // The sender is the HalCommand itself. commandName is updated even for commands aimed
-            // at other nodes, but the spinner depends on commandState, which changes only for this
-            // node.
+            // The sender is the HalCommand itself. commandName and commandState change only for
+            // commands aimed at this node.
             HalCommand item = (HalCommand)sender;
-            commandName = item.CommandName;
             // Compares the runtime type name, so a subclass of Node would not match.
             if (item.Object.GetType().Name == "Node")
             {
                 if (NodeObject.Id == ((Node)item.Object).Id)
                 {
+                    commandName = item.CommandName;
                     commandState = 1;
                     InvokeAsync(() =>
                     {
@@ -988,11 +987,11 @@ namespace Rentador.Components
         void ControlPanel_HalCommandStarted(object sender, EventArgs e)
         {
             HalCommand item = (HalCommand)sender;
-            commandName = item.CommandName;
             if (item.Object.GetType().Name == "Node")
             {
                 if (NodeObject.Id == ((Node)item.Object).Id)
                 {
+                    commandName = item.CommandName;
                     commandState = 2;
                     InvokeAsync(() =>
                     {
@@ -1005,11 +1004,11 @@ namespace Rentador.Components
         void ControlPanel_HalCommandFinished(object sender, EventArgs e)
         {
             HalCommand item = (HalCommand)sender;
-            commandName = item.CommandName;
             if (item.Object.GetType().Name == "Node")
             {
                 if (NodeObject.Id == ((Node)item.Object).Id)
                 {
+                    commandName = item.CommandName;
                     commandState = 0;
                     InvokeAsync(() =>
                     {

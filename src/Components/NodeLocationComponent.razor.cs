@@ -496,11 +496,11 @@ namespace Rentador.Components
         void Node_OnMouseUp(Microsoft.AspNetCore.Components.Web.MouseEventArgs e)
         {
             // Only a release of the primary button ends the press. Another button leaves
-            // isMouseDown as it was. If no press is active, isMouseDown stays false, so the
-            // release below still acts, for example as a toggle.
+            // isMouseDown as it was. A release with no press active does nothing.
+            bool pressed = isMouseDown;
             isMouseDown = isMouseDown ? e.Button != 0 : isMouseDown;
 
-            if (!isMouseDown)
+            if (pressed && !isMouseDown)
             {
                 if (EditMode)
                 {

@@ -63,6 +63,11 @@ namespace Rentador.Components
         /// </summary>
         private Dictionary<int, bool> visibilityDict;
 
+        /// <summary>
+        /// Every node given a NameChanged handler, so Dispose can remove it again.
+        /// </summary>
+        private List<Node> subscribedNodes = new List<Node>();
+
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             // Filter panel toggle
@@ -227,12 +232,13 @@ namespace Rentador.Components
             {
                 visibilityDict.Add(node.Id, false);
                 node.NameChanged += Node_NameChanged;
+                subscribedNodes.Add(node);
             }
         }
 
         /// <summary>
         /// Only adds entries for new nodes; nodes removed from NodeList keep their entry and their
-        /// NameChanged subscription.
+        /// NameChanged subscription until Dispose.
         /// </summary>
         protected override void OnParametersSet()
         {
@@ -244,6 +250,7 @@ namespace Rentador.Components
                 {
                     visibilityDict.Add(node.Id, false);
                     node.NameChanged += Node_NameChanged;
+                    subscribedNodes.Add(node);
                 }
             }
 
@@ -390,11 +397,11 @@ namespace Rentador.Components
         }
 
         /// <summary>
-        /// Only nodes in the current NodeList are unsubscribed.
+        /// Every node subscribed so far is unsubscribed, also those no longer in NodeList.
         /// </summary>
         void IDisposable.Dispose()
         {
-            foreach (var node in NodeList)
+            foreach (var node in subscribedNodes)
             {
                 node.NameChanged -= Node_NameChanged;
             }
@@ -402,9 +409,8 @@ namespace Rentador.Components
 
         private void SortChange(SortingListItem item, bool value, bool isTouch)
         {
-            touch = isTouch;
-            // touch was just set to isTouch, so this test is always true and every call changes
-            // the sort.
+            // Once a touch was seen, clicks are the ones emulated after a tap and are ignored.
+            touch = touch || isTouch;
             if (isTouch || !touch)
             {
                 if (value)

@@ -155,7 +155,7 @@ namespace Rentador.Components
                 modal.OpenComponent<ModalBackdrop>(3);
                 modal.CloseComponent();
                 modal.OpenComponent<ModalContent>(4);
-                modal.AddAttribute(5, "IsCentered", "true");
+                modal.AddAttribute(5, "IsCentered", true);
                 modal.AddAttribute(6, "Size", ModalSize.ExtraLarge);
                 modal.AddAttribute(7, "ChildContent", (RenderFragment)(content =>
                 {
@@ -250,7 +250,7 @@ namespace Rentador.Components
                 modal.OpenComponent<ModalBackdrop>(2);
                 modal.CloseComponent();
                 modal.OpenComponent<ModalContent>(3);
-                modal.AddAttribute(4, "IsCentered", "true");
+                modal.AddAttribute(4, "IsCentered", true);
                 modal.AddAttribute(5, "ChildContent", (RenderFragment)(content =>
                 {
                     content.OpenComponent<ModalHeader>(6);
@@ -395,8 +395,9 @@ namespace Rentador.Components
         }
         void Modal_ShowEdit()
         {
-            // This needs an existing selected floorplan, for the same reason as in EditFloorplan.
+            // With no floorplan selected there is nothing to edit, and the dialog stays closed.
             var floorplan = GetFloorplan(selectedValue);
+            if (floorplan == null) return;
 
             fileName = floorplan.File;
             modalAddFileName = floorplan.File;

@@ -68,12 +68,11 @@ namespace Rentador.Core
 
 			this.dbManager = dbManager;
 
-			// The timer is started before refreshTimeouts and the lists are filled. Elapsed runs
-			// on a thread-pool thread, so a tick can overlap the initialization below.
+			// The timer is started only after refreshTimeouts and the lists are filled, because
+			// Elapsed runs on a thread-pool thread and reads them.
 			timer = new System.Timers.Timer(1000);
 			timer.AutoReset = true;
 			timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
-			timer.Start();
 
 			this.refreshTimeouts = new Dictionary<int, int>();
 
@@ -86,6 +85,7 @@ namespace Rentador.Core
 			this.InitializeGroups();
 			this.InitializeFloorplans();
 			this.InitializeFiles();
+			timer.Start();
 
 			process = Process.GetCurrentProcess();
 			// On process exit the panel disposes itself, so timers and event handlers are released
@@ -183,8 +183,9 @@ namespace Rentador.Core
 				try
 				{
 					// Handlers are taken off the old manager before it is replaced, so its read
-					// and connection events no longer reach this panel.
+					// and connection events no longer reach this panel, and its connecting stops.
 					this.UnregisterScadaEvents();
+					(this.scadaManager as IDisposable)?.Dispose();
 
 					this.scadaManager = new ScadaManager(IPEndPoint.Parse(Settings.ScadaIP), Settings.ScadaUnit);
 
@@ -212,6 +213,7 @@ namespace Rentador.Core
 			// This is applied even when saving to the database failed, so the running state
 			// follows the in-memory settings.
 			this.halManager.BlockCommunication = this.Settings.BlockGatewaysCommunication;
+			this.SettingsSaved?.Invoke(this, new EventArgs());
 		}
 
 		#endregion Settings
@@ -480,11 +482,11 @@ namespace Rentador.Core
 						this.refreshTimeouts[gatewayId] = gateway.RefreshTimeout;
 					}
 
-					if (gateway.Type == GatewayType.Luxmeter)
+					if (gateway?.Type == GatewayType.Luxmeter)
 					{
 						this.halManager.AddCommand(new HalCommand(HalCommandScope.Gateway, CommandName.GET_LUXMETERS_VALUES, gateway));
 					}
-					else if (gateway.Type == GatewayType.Mixed)
+					else if (gateway?.Type == GatewayType.Mixed)
 					{
 						// Only Luxmeter and Mixed gateways are polled here. Other types keep
 						// counting down and being reset, but no command is queued for them.
@@ -817,13 +819,11 @@ namespace Rentador.Core
 			// PreventAutoSave stops the node Power and Value change events from writing each node
 			// separately while the whole group is updated. It is cleared again only after
 			// SaveGroup.
+			group.Power = power;
 			foreach (Node node in group.Nodes.FindAll(n => n.Type == NodeType.Ralrorex_PowerSwitch || n.Type == NodeType.Microrisc_DaliBridge))
 			{
 				node.PreventAutoSave = true;
 
-				// group.Power is only assigned inside the loop. A group with no switch or DALI
-				// nodes keeps its previous Power, but the command is still queued.
-				group.Power = power;
 				node.Power = power;
 				node.Value = group.Value;
 			}
@@ -1090,6 +1090,10 @@ namespace Rentador.Core
 			{
 				this.scadaManager.RegisterDataReaded += new EventHandler<ScadaReadEventArgs>(ScadaManager_RegisterDataReaded);
 				this.scadaManager.ScadaConnectionEstablished += new EventHandler(ScadaManager_ScadaConnectionEstablished);
+				// The manager starts connecting when it is created, so it may have raised its event
+				// before this handler was attached; the registers are then written here.
+				if (this.scadaManager.Connected)
+					this.ScadaManager_ScadaConnectionEstablished(this.scadaManager, new EventArgs());
 			}
 		}
 
@@ -1193,10 +1197,15 @@ namespace Rentador.Core
 				this.UnregisterGroupEvents(group);
 			}
 
-			// Only the data-read handler is removed here.
+			this.halManager.CommandAdded -= new EventHandler(this.HalManager_CommandAdded);
+			this.halManager.CommandStarted -= new EventHandler(this.HalManager_CommandStarted);
+			this.halManager.CommandFinished -= new EventHandler(this.HalManager_CommandFinished);
+
 			if (this.scadaManager != null)
 			{
 				this.scadaManager.RegisterDataReaded -= new EventHandler<ScadaReadEventArgs>(ScadaManager_RegisterDataReaded);
+				this.scadaManager.ScadaConnectionEstablished -= new EventHandler(ScadaManager_ScadaConnectionEstablished);
+				((IDisposable)this.scadaManager).Dispose();
 			}
 		}
         

@@ -119,15 +119,18 @@ namespace Rentador.Core
         }
 
         /// <summary>
-        /// Replaces the list and subscribes ValueLoaded only on its luxmeters, then recomputes the
-        /// cached bounds.
+        /// Replaces the list and subscribes ValueLoaded and CalibrationChanged only on its
+        /// luxmeters, then recomputes the cached bounds.
         /// </summary>
         public void LoadNodes(List<Node> nodes)
         {
             Nodes = nodes;
             foreach (Node n in Nodes)
                 if (n.Type == NodeType.Ralrorex_Luxmeter)
+                {
                     n.ValueLoaded += Luxmeter_ValueLoaded;
+                    n.CalibrationChanged += Luxmeter_CalibrationChanged;
+                }
 
             luxMin = GetLuxMin();
             luxMax = GetLuxMax();
@@ -170,14 +173,14 @@ namespace Rentador.Core
         }
 
         /// <summary>
-        /// Counts ValueLoaded calls. Once the count equals the number of luxmeters, the round is
-        /// treated as complete: the counter resets, a changed average is announced, and regulation
+        /// Counts ValueLoaded calls. Once the count reaches the number of luxmeters, which may have
+        /// dropped below it when a luxmeter was removed, the round is treated as complete: the counter resets, a changed average is announced, and regulation
         /// runs if Auto &gt; 0. A luxmeter reporting twice in one round counts twice.
         /// </summary>
         private void Luxmeter_ValueLoaded(object sender, EventArgs e)
         {
             luxCountLoaded++;
-            if (luxCountLoaded == Nodes.FindAll(n => n.Type == NodeType.Ralrorex_Luxmeter).Count)
+            if (luxCountLoaded >= Nodes.FindAll(n => n.Type == NodeType.Ralrorex_Luxmeter).Count)
             {
                 luxCountLoaded = 0;
                 if (actualAutoValue != ActualAutoValue)

@@ -135,15 +135,14 @@ namespace Rentador.Data
         }
 
         /// <summary>
-        /// Despite the name this method returns void and cannot be awaited. The log line is written
-        /// when the repository call returns, which need not mean the save has finished.
+        /// The returned task completes when the save has finished, and the log line is written
+        /// then; a failed save leaves its exception in the task.
         /// </summary>
-        public void SaveGroupAsync(Group group)
+        public async System.Threading.Tasks.Task SaveGroupAsync(Group group)
         {
             int ms = Environment.TickCount;
             SqlLiteRepository repo = new SqlLiteRepository(_sqlLiteDbFile);
-            // The value returned by repo.SaveGroupAsync, if any, is discarded here.
-            repo.SaveGroupAsync(group);
+            await repo.SaveGroupAsync(group);
 
             logger.Debug($"DB: Group '{group.Name}' saved in {Environment.TickCount - ms}ms");
         }

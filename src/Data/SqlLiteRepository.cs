@@ -58,7 +58,7 @@ namespace Rentador.Data
             // The resource name must match the assembly's embedded resource name exactly. If it
             // doesn't match, the stream is null, the reader constructor throws, and CreateDatabase
             // treats it as a failed template load.
-            var stream = new StreamReader(assembly.GetManifestResourceStream("Rentador.Data.DbTemplate.sqlite"));
+            using var stream = new StreamReader(assembly.GetManifestResourceStream("Rentador.Data.DbTemplate.sqlite"));
             dbTemplate = stream.ReadToEnd();
             
             return dbTemplate;
@@ -778,10 +778,10 @@ namespace Rentador.Data
 
         /// <summary>
         /// Same statements as SaveGroup. The create path runs synchronously. For the update path
-        /// the method returns to the caller at the first await, and the caller cannot wait for the
-        /// write to finish.
+        /// the method returns to the caller at the first await; the returned task completes, or
+        /// holds the failure, when the write is done.
         /// </summary>
-        public async void SaveGroupAsync(Group group)
+        public async Task SaveGroupAsync(Group group)
         {
             if (group.Id == 0)
             {

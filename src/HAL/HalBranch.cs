@@ -49,7 +49,7 @@ namespace Rentador.HAL
             backgroundWorker.WorkerReportsProgress = true;
             backgroundWorker.WorkerSupportsCancellation = true;
 
-            backgroundWorker.DoWork += BackgroundWorker_DoWork;
+            backgroundWorker.DoWork += (sender, e) => BackgroundWorker_DoWork(sender, e).Wait();
             backgroundWorker.ProgressChanged += BackgroundWorker_ProgressChanged;
             backgroundWorker.RunWorkerCompleted += BackgroundWorker_RunWorkerCompleted;
         }
@@ -105,12 +105,11 @@ namespace Rentador.HAL
         }
 
         /// <summary>
-        /// Being async void, this handler returns to the BackgroundWorker at the first await.
-        /// RunWorkerCompleted can therefore fire and start the next command while this one is still
-        /// waiting on the socket. Dispatch is by scope, then by the runtime type name of Object,
-        /// then by command name.
+        /// The worker waits for the returned task, so RunWorkerCompleted fires, and the next
+        /// command starts, only when this one has its answer. Dispatch is by scope, then by the
+        /// runtime type name of Object, then by command name.
         /// </summary>
-        private async void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
+        private async System.Threading.Tasks.Task BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             switch (commandInProcess.Scope)
             {

@@ -54,9 +54,9 @@ namespace Rentador.HAL
 
         public override int GetHashCode()
         {
-            // Hashes the Object itself. Two gateway commands that are equal by Id can still hash
-            // differently.
-            return HashCode.Combine(Scope, CommandName, Object);
+            // Gateway-scoped commands hash the gateway Id, as Equals compares it; other scopes hash
+            // the Object itself.
+            return HashCode.Combine(Scope, CommandName, Scope == HalCommandScope.Gateway ? ((Gateway)Object).Id : Object);
         }
 
         public object Clone()

@@ -83,6 +83,7 @@ namespace Rentador.SCADA
 
             this.bgWorker = new BackgroundWorker();
             this.bgWorker.WorkerReportsProgress = false;
+            this.bgWorker.WorkerSupportsCancellation = true;
             this.bgWorker.DoWork += new DoWorkEventHandler(BgWorker_DoWork);
             this.bgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BgWorker_RunWorkerCompleted);
             // Connecting runs off the caller's thread, so Connected stays false until the worker
@@ -148,8 +149,8 @@ namespace Rentador.SCADA
         private void BgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             bool isConnected = false;
-            // Retries immediately, with no pause, until a Master is created. The completion
-            // handler then raises ScadaConnectionEstablished.
+            // Retries immediately, with no pause, until a Master is created or Dispose cancels.
+            // The completion handler then raises ScadaConnectionEstablished.
             do
             {
                 try
@@ -169,7 +170,7 @@ namespace Rentador.SCADA
                     this.logger.Error($"ScadaManager.Connection: {e1.Message}");
                     isConnected = false;
                 }
-            } while ( !isConnected );
+            } while ( !isConnected && !this.bgWorker.CancellationPending );
         }
 
         public void ReadRegister(Core.Group group)
@@ -210,7 +211,7 @@ namespace Rentador.SCADA
 
         public void DoHeartbeat(int address)
         {
-            if ( this.modbusMaster.connected )
+            if ( this.modbusMaster != null && this.modbusMaster.connected )
             {
                 byte[] data;
 

@@ -35,10 +35,11 @@ namespace Blazorise
     public class ModalContent : BaseComponent
     {
         [Parameter] public ModalSize Size { get; set; }
+        [Parameter] public bool IsCentered { get; set; }
 
         protected override void BuildRenderTree(RenderTreeBuilder b)
         {
-            OpenRoot(b, "div", "modal-dialog modal-dialog-centered", Size == ModalSize.ExtraLarge ? "modal-xl" : null);
+            OpenRoot(b, "div", "modal-dialog", IsCentered ? "modal-dialog-centered" : null, Size == ModalSize.ExtraLarge ? "modal-xl" : null);
             b.OpenElement(4, "div");
             b.AddAttribute(5, "class", "modal-content");
             b.AddContent(6, ChildContent);

@@ -24,8 +24,11 @@ namespace Rentador.Tests
             test.Serve(ip, network);
             var gateway = new Gateway("GW " + ip, type, 0, IPAddress.Parse(ip));
             test.Panel.AddGateway(gateway);
+            // The card's loader ends when the command finishes, by then with the nodes loaded.
+            int loadedWhenFinished = -1;
+            test.Panel.HalCommandFinished += (command, _) => { if (((HAL.HalCommand)command).CommandName == HAL.CommandName.GET_BONDED_NODES) loadedWhenFinished = gateway.Nodes.Count; };
             test.Panel.LoadBondedNodes(gateway);
-            Assert.True(TestPanel.WaitFor(() => gateway.Nodes.Count == network.Nodes.Count));
+            Assert.True(TestPanel.WaitFor(() => loadedWhenFinished == network.Nodes.Count));
             test.Panel.LoadHWPID(gateway);
             Assert.True(TestPanel.WaitFor(() => gateway.Nodes.All(n => n.Type != NodeType.UNKNOWN && !n.WaitingResponse)));
             return (gateway, network);
@@ -113,6 +116,17 @@ namespace Rentador.Tests
             test.Panel.AddGroup(group);
             test.Panel.AddToGroup(group, Number(lights, 10));
             test.Panel.AddToGroup(group, lux);
+            // A luxmeter that does not answer holds the round open until it leaves the group.
+            var absent = new Gateway("Chybí", GatewayType.Luxmeter, 0, IPAddress.Parse("127.0.0.44"));
+            absent.Nodes.Add(new Node("Lux", NodeType.Ralrorex_Luxmeter, 21, absent));
+            test.Panel.AddGateway(absent);
+            test.Panel.AddToGroup(group, absent.Nodes[0]);
+            var first = lux.Guid;
+            test.Panel.GetLuxValues(sensors);
+            Assert.True(TestPanel.WaitFor(() => lux.Guid != first));
+            Assert.Equal(50, group.Value);
+            test.Panel.RemoveFromGroup(group, absent.Nodes[0]);
+
             void Round(int value, int level)
             {
                 test.Panel.GetLuxValues(sensors);

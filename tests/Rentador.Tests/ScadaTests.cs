@@ -63,5 +63,14 @@ namespace Rentador.Tests
             Assert.True(TestPanel.WaitFor(() => restarted.Registers[12] == 50 && restarted.Registers[100] == 1, 15000));
             restarted.Stop();
         }
+
+        [Fact]
+        public void ScadaThatIsNotThereGetsNoHeartbeatAndIsLeftOnDispose()
+        {
+            var manager = new Rentador.SCADA.ScadaManager(new IPEndPoint(IPAddress.Loopback, FreePort()), "1");
+            manager.DoHeartbeat(100);
+            ((System.IDisposable)manager).Dispose();
+            Assert.False(manager.Connected);
+        }
     }
 }

@@ -98,6 +98,11 @@ namespace Rentador.Tests
             Assert.Equal("CBA", Order());
             Sort("Název");
             Assert.Equal("BAC", Order());
+
+            // A tap, and the click the browser emulates after it, change the sort once.
+            cut.Find(".right-panel-sort .custom-control:contains('Adresa prvku')").TouchStart();
+            Sort("Adresa prvku");
+            Assert.Equal("CAB", Order());
         }
 
         [Fact]
@@ -162,6 +167,11 @@ namespace Rentador.Tests
 
             cut.WaitForAssertion(() => Assert.Equal("Patro", plan.Instance.FloorplanObject?.Name));
             Assert.Equal("Patro", Assert.Single(test.Restart().Floorplans).Name);
+
+            cut.Find(".floorplan-right-panel-btn:contains('Smazat rozložení')").Click();
+            cut.Find(".modal button:contains('Odstranit')").Click();
+            cut.Find(".floorplan-right-panel-btn:contains('Upravit rozložení')").Click();
+            Assert.Empty(cut.FindAll(".modal"));
         }
 
         [Fact]
@@ -198,6 +208,25 @@ namespace Rentador.Tests
         }
 
         [Fact]
+        public void PlanShowsTheGroupsTheFilterKeeps()
+        {
+            UsePlans();
+            var plan = new Floorplan("Přízemí", "", "");
+            test.Panel.AddFloorplan(plan);
+            foreach (var group in new[] { new Group(0, "Auto", "", PowerState.ON, 50, 1, -1, 20, 30), new Group("Ruční", "", PowerState.OFF, 50) })
+            {
+                test.Panel.AddGroup(group);
+                test.Panel.AddToFloorplan(plan, new GroupLocation(group, new System.Drawing.PointF()));
+            }
+            var cut = Render<PanelFloorplans>(p => p.Add(f => f.ShowGroups, true));
+            string Shown() => string.Join(",", cut.FindAll(".floorplan-group-label").Select(e => e.TextContent));
+
+            Assert.Equal("Auto,Ruční", Shown());
+            cut.Find(".right-panel-check:contains('Řízená luxmetry') input").Change(false);
+            Assert.Equal("Ruční", Shown());
+        }
+
+        [Fact]
         public void BulkRenameNamesTheNodesByTheMask()
         {
             var gateway = new Gateway("GW", GatewayType.Mixed, 0, IPAddress.Parse("127.0.0.46"));
@@ -208,7 +237,8 @@ namespace Rentador.Tests
             cut.Find(".card-header:contains('GW')").Click();
             string[] Rename(string mask)
             {
-                cut.Find("button:contains('Hromadné přejmenování prvků')").Click();
+                // The last rename may still be rendering its end; the dialog opens on a later click then.
+                cut.WaitForAssertion(() => { cut.Find("button:contains('Hromadné přejmenování prvků')").Click(); Assert.NotEmpty(cut.FindAll(".modal")); });
                 cut.Find("input[placeholder='Zadej masku']").Input(mask);
                 cut.Find(".modal button:contains('Přejmenovat')").Click();
                 cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".modal")));
@@ -217,6 +247,7 @@ namespace Rentador.Tests
 
             Assert.Equal(new[] { "S-PS-1", "S-LUX-7", "S-UNKN-9" }, Rename("S-{TYPE}-{NUM}"));
             Assert.Equal(new[] { "1 Světlo", "7 Lux", "9 ?" }, Rename("{NUM} {TYPE:Světlo|Lux|D|MD|T|?}"));
+            Assert.Equal(new[] { "TYPE:a-1", "TYPE:a-7", "TYPE:a-9" }, Rename("TYPE:a-{NUM}"));
         }
 
         [Fact]
@@ -250,6 +281,15 @@ namespace Rentador.Tests
 
             Login("chyba");
             cut.WaitForAssertion(() => Assert.Contains("Chybné přihlašovací jméno nebo heslo...", cut.Markup));
+
+            var users = Services.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<IdentityUser>>();
+            var admin = await users.FindByNameAsync("admin");
+            await users.SetLockoutEnabledAsync(admin, true);
+            await users.SetLockoutEndDateAsync(admin, System.DateTimeOffset.UtcNow.AddHours(1));
+            Login("admin");
+            cut.WaitForAssertion(() => Assert.Contains("Chybné přihlašovací jméno nebo heslo...", cut.Markup));
+            Assert.Empty(cut.FindAll(".nav-link:contains('Odhlásit')"));
+            await users.SetLockoutEndDateAsync(admin, null);
 
             Login("admin");
             cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".nav-link:contains('Odhlásit')")));
