@@ -48,7 +48,7 @@ namespace Rentador.Core
 
 		private ScadaManager scadaManager;
 
-		private int scadaTimeoutCouter;
+		private int scadaTimeoutCounter;
 		
 		#endregion fields
 
@@ -193,7 +193,7 @@ namespace Rentador.Core
 
 					// int.Parse throws on a non-numeric timeout. By then the new manager is
 					// already assigned and registered, and the exception is only logged.
-					this.scadaTimeoutCouter = int.Parse(Settings.ScadaTimeout);
+					this.scadaTimeoutCounter = int.Parse(Settings.ScadaTimeout);
 				}
 				catch (Exception ex)
 				{
@@ -414,7 +414,7 @@ namespace Rentador.Core
 				{
 					this.scadaManager = new ScadaManager(IPEndPoint.Parse(this.Settings.ScadaIP), this.Settings.ScadaUnit);
 					this.RegisterScadaEvents();
-					this.scadaTimeoutCouter = int.Parse(this.Settings.ScadaTimeout);
+					this.scadaTimeoutCounter = int.Parse(this.Settings.ScadaTimeout);
 				}
 				catch (Exception ex)
 				{
@@ -503,7 +503,7 @@ namespace Rentador.Core
 				// The counter is reset and then decremented on the same tick. With ScadaTimeout
 				// "10" the reads happen every 10 ticks: 10 is set, becomes 9 at once, and reaches
 				// 0 nine ticks later.
-				if (this.scadaTimeoutCouter <= 0)
+				if (this.scadaTimeoutCounter <= 0)
 				{
 					// Every group is passed to ReadRegister, including groups with a negative
 					// ScadaAddress.
@@ -512,10 +512,10 @@ namespace Rentador.Core
 						this.scadaManager.ReadRegister(group);
 					}
 
-					this.scadaTimeoutCouter = int.Parse(this.Settings.ScadaTimeout);
+					this.scadaTimeoutCounter = int.Parse(this.Settings.ScadaTimeout);
 				}
 
-				this.scadaTimeoutCouter--;
+				this.scadaTimeoutCounter--;
 
 				// A negative heartbeat address turns the heartbeat off. Otherwise it is sent on
 				// every one-second tick, not on the read interval.
@@ -778,7 +778,7 @@ namespace Rentador.Core
 				{
 					this.scadaManager = new ScadaManager(IPEndPoint.Parse(Settings.ScadaIP), Settings.ScadaUnit);
 					this.RegisterScadaEvents();
-					this.scadaTimeoutCouter = int.Parse(Settings.ScadaTimeout);
+					this.scadaTimeoutCounter = int.Parse(Settings.ScadaTimeout);
 				}
 				catch (Exception ex)
 				{
