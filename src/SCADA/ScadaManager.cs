@@ -134,7 +134,7 @@ namespace Rentador.SCADA
             int luxRequested = BitConverter.ToInt32(new byte[] { data[3], data[2], 0, 0 }, 0);
             int luxSaved = BitConverter.ToInt32(new byte[] { data[7], data[6], 0, 0 }, 0);
             this.RegisterDataReaded?.Invoke(null, new ScadaReadEventArgs(
-                    Convert.ToInt32(id),
+                    id,
                     (Core.PowerState)Math.Max(Math.Min(Convert.ToInt32(data[1]), 1), 0),
                     luxRequested,
                     luxSaved
@@ -165,9 +165,9 @@ namespace Rentador.SCADA
 
                     isConnected = true;
                 }
-                catch (Exception e1)
+                catch (Exception ex)
                 {
-                    this.logger.Error($"ScadaManager.Connection: {e1.Message}");
+                    this.logger.Error($"ScadaManager.Connection: {ex.Message}");
                     isConnected = false;
                 }
             } while ( !isConnected && !this.bgWorker.CancellationPending );
@@ -225,7 +225,7 @@ namespace Rentador.SCADA
                     data = new byte[] { 0x00, 0x00 };
                 }
 
-                this.modbusMaster.WriteSingleRegister(Convert.ToUInt16(0), this.unit, Convert.ToUInt16(address), data);
+                this.modbusMaster.WriteSingleRegister(0, this.unit, Convert.ToUInt16(address), data);
                 this.scadaHeartbeat = !this.scadaHeartbeat;
             }
             else
@@ -250,18 +250,17 @@ namespace Rentador.SCADA
                     byte[] requestedLux = BitConverter.GetBytes(Convert.ToUInt16(group.Value));
                     // The flag is 1 when any node is not connected, and 0 when all are connected
                     // or the group has no nodes.
-                    byte[] isOneOfNodesConnected = new byte[] { 0x00, 0x00 };
+                    byte[] isOneOfNodesDisconnected = new byte[] { 0x00, 0x00 };
                     foreach (Core.Node n in group.Nodes)
                     {
                         if ( !n.Connected )
                         {
-                            isOneOfNodesConnected = new byte[] { 0x00, 0x01 };
+                            isOneOfNodesDisconnected = new byte[] { 0x00, 0x01 };
                             break;
                         }
                     }
 
-                    byte[] data;
-                    data = new byte[] { requestedLux[1], requestedLux[0], actualAutoValue[1], actualAutoValue[0], isOneOfNodesConnected[0], isOneOfNodesConnected[1] };
+                    byte[] data = new byte[] { requestedLux[1], requestedLux[0], actualAutoValue[1], actualAutoValue[0], isOneOfNodesDisconnected[0], isOneOfNodesDisconnected[1] };
                     // Writes three registers at ScadaAddress+2..+4, so ActualAutoValue lands in
                     // the register that ReadRegister returns as luxSaved.
                     this.modbusMaster.WriteMultipleRegister(Convert.ToUInt16(group.Id), this.unit, Convert.ToUInt16(group.ScadaAddress + 2), data);
