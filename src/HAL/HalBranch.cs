@@ -149,15 +149,14 @@ namespace Rentador.HAL
                             // instead.
                             try
                             {
-                                bool flag = false;
-                                flag = await halWebSocket.ReqRestoreGatewayTrModule(gateway, Port, 10000);
-                                if (!flag) { throw new System.Exception("Restore of TrModule failed"); }
-                                flag = await halWebSocket.ReqRestoreGatewayData(gateway, Port, 60000);
-                                if (!flag) { throw new System.Exception("Restore of Data failed"); }
-                                flag = await halWebSocket.ReqSetPasswordTrModule(gateway, Port, 10000);
-                                if (!flag) { throw new System.Exception("Set TrModule password failed"); }
-                                flag = await halWebSocket.ReqRestartGateway(gateway, Port, 30000);
-                                if (!flag) { throw new System.Exception("Restart gateway failed"); }
+                                bool succeeded = await halWebSocket.ReqRestoreGatewayTrModule(gateway, Port, 10000);
+                                if (!succeeded) { throw new System.Exception("Restore of TrModule failed"); }
+                                succeeded = await halWebSocket.ReqRestoreGatewayData(gateway, Port, 60000);
+                                if (!succeeded) { throw new System.Exception("Restore of Data failed"); }
+                                succeeded = await halWebSocket.ReqSetPasswordTrModule(gateway, Port, 10000);
+                                if (!succeeded) { throw new System.Exception("Set TrModule password failed"); }
+                                succeeded = await halWebSocket.ReqRestartGateway(gateway, Port, 30000);
+                                if (!succeeded) { throw new System.Exception("Restart gateway failed"); }
 
                                 gateway.OnBackupSavedToDevice();
                             }
@@ -171,8 +170,8 @@ namespace Rentador.HAL
                         {
                             try
                             {
-                                byte[] tmp = await halWebSocket.ReqLoadBondedNodes(gateway, Port, 5000);
-                                gateway.LoadBondedNodes(tmp);
+                                byte[] bondedNodes = await halWebSocket.ReqLoadBondedNodes(gateway, Port, 5000);
+                                gateway.LoadBondedNodes(bondedNodes);
                                 gateway.OnBondedNodesLoaded();
                                 gateway.OnGetValuesFromHALSucceeded();
                             }
@@ -198,7 +197,7 @@ namespace Rentador.HAL
                                     // The channel is read from byte 17 of the module backup. A
                                     // backup shorter than 18 bytes throws here and marks the
                                     // gateway disconnected.
-                                    gateway.Channel = System.Convert.ToInt32(gateway.TrModuleBackup[17]);
+                                    gateway.Channel = gateway.TrModuleBackup[17];
                                     gateway.Connected = true;
                                     gateway.OnGetValuesFromHALSucceeded();
                                 }
@@ -384,10 +383,10 @@ namespace Rentador.HAL
                             try
                             {
                                 node.WaitingResponse = true;
-                                byte[] tmp = await halWebSocket.ReqNodeHWPID(node.Gateway, Port, GetTimeout(), node.Number);
-                                if (tmp != null)
+                                byte[] hwpid = await halWebSocket.ReqNodeHWPID(node.Gateway, Port, GetTimeout(), node.Number);
+                                if (hwpid != null)
                                 {
-                                    node.LoadFromHAL(tmp);
+                                    node.LoadFromHAL(hwpid);
                                     node.Gateway.OnGetValuesFromHALSucceeded();
                                 }
                             }

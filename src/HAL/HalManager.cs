@@ -117,12 +117,12 @@ namespace Rentador.HAL
         {
             if (!branches.ContainsKey(gateway.Id))
             {
-                HalBranch hb = new HalBranch(gateway);
-                branches.Add(gateway.Id, hb);
+                HalBranch branch = new HalBranch(gateway);
+                branches.Add(gateway.Id, branch);
 
-                hb.CommandAdded += HalBranch_CommandAdded;
-                hb.CommandStarted += HalBranch_CommandStarted;
-                hb.CommandFinished += HalBranch_CommandFinished;
+                branch.CommandAdded += HalBranch_CommandAdded;
+                branch.CommandStarted += HalBranch_CommandStarted;
+                branch.CommandFinished += HalBranch_CommandFinished;
             }
         }
 
