@@ -171,7 +171,7 @@ namespace Rentador.Core
             BitArray bitArray = new BitArray(new byte[28]); // from 28 bytes
             // Node.Number is the bit index directly. The 28-byte array gives indexes 0–223.
             foreach (var node in Nodes.FindAll(n => n.Type == NodeType.Ralrorex_PowerSwitch))
-                bitArray[node.Number] = node.Power == PowerState.ON ? true : false;
+                bitArray[node.Number] = node.Power == PowerState.ON;
 
             return bitArray;
         }
@@ -183,21 +183,21 @@ namespace Rentador.Core
         /// </summary>
         public List<BitArray> GetDaliBitmap(Group group)
         {
-            List<BitArray> bitArray = new();
+            List<BitArray> bitmaps = new();
             int counter = 0;
             foreach (var node in Nodes.FindAll(n => n.Type == NodeType.Microrisc_DaliBridge))
             {
                 if (group.Nodes.FindIndex(n => n.Id == node.Id) >= 0)
                 {
                     if (counter % 26 == 0)
-                        bitArray.Add(new BitArray(new byte[30]));
+                        bitmaps.Add(new BitArray(new byte[30]));
 
-                    bitArray.Last()[node.Number] = true;
+                    bitmaps.Last()[node.Number] = true;
                     counter++;
                 }
             }
 
-            return bitArray;
+            return bitmaps;
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace Rentador.Core
                         else if (PDATA[node.Number + 1] == 1)
                             node.LoadFromHAL(false, PowerState.BOOT, node.Value);
                         else // values are ok and luxmeter is ON
-                            node.LoadFromHAL(true, PowerState.ON, Convert.ToInt32(PDATA[node.Number + 1]) * 8);
+                            node.LoadFromHAL(true, PowerState.ON, PDATA[node.Number + 1] * 8);
                 }
             }
             else

@@ -72,7 +72,7 @@ namespace Rentador.Core
                     sum += n.Value;
                 }
                 if (luxmeters.Count > 0)
-                    return Convert.ToInt32(sum / luxmeters.Count);
+                    return sum / luxmeters.Count;
                 else
                     return 0;
             } }
@@ -264,16 +264,16 @@ namespace Rentador.Core
         public int GetAutoHysteresisMax(int min)
         {
             // Same formula, but only returned. Without luxmeters the result is 0.
-            int mx = 0;
+            int max = 0;
             int luxmeterRange;
             double hysteresisOnePercent;
             if (HasLuxmeters())
             {
                 luxmeterRange = luxMax - luxMin;
                 hysteresisOnePercent = 0.1 * luxmeterRange;
-                mx = Convert.ToInt32(min + hysteresisOnePercent * 1.2 + 20);
+                max = Convert.ToInt32(min + hysteresisOnePercent * 1.2 + 20);
             }
-            return mx;
+            return max;
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace Rentador.Core
                 sum += node.CalibratedMin;
             }
             if (luxmeters.Count > 0)
-                return Convert.ToInt32(sum / luxmeters.Count);
+                return sum / luxmeters.Count;
             else
                 return 0;
         }
@@ -303,7 +303,7 @@ namespace Rentador.Core
                 sum += node.CalibratedMax;
             }
             if (luxmeters.Count > 0)
-                return Convert.ToInt32(sum / luxmeters.Count);
+                return sum / luxmeters.Count;
             else
                 return 0;
         }
