@@ -111,7 +111,7 @@ namespace Rentador.Components
                 item.AddAttribute(sequence + 4, "ChildContent", (RenderFragment)(link =>
                 {
                     link.OpenComponent<BarIcon>(sequence + 5);
-                    link.AddAttribute(sequence + 6, "IconName", (object)iconName);
+                    link.AddAttribute(sequence + 6, "IconName", iconName);
                     link.CloseComponent();
                     link.AddMarkupContent(sequence + 7, caption);
                 }));
@@ -141,7 +141,7 @@ namespace Rentador.Components
                 item.AddAttribute(sequence + 4, "ChildContent", (RenderFragment)(link =>
                 {
                     link.OpenComponent<BarIcon>(sequence + 5);
-                    link.AddAttribute(sequence + 6, "IconName", (object)(signedIn ? "fas fa-sign-out-alt fa-fw" : "fas fa-sign-in-alt fa-fw"));
+                    link.AddAttribute(sequence + 6, "IconName", signedIn ? "fas fa-sign-out-alt fa-fw" : "fas fa-sign-in-alt fa-fw");
                     link.CloseComponent();
                     link.AddContent(sequence + 7, signedIn ? "Odhlásit" : "Přihlásit");
                 }));

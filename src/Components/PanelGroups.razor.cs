@@ -21,9 +21,9 @@ namespace Rentador.Components
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<Heading>(0);
-            __builder.AddAttribute(1, "Size", (object)(HeadingSize.Is3));
-            __builder.AddAttribute(2, "Margin", (object)(Margin.Is4.FromRight.Is4.FromLeft.Is4.FromTop.Is2.FromBottom));
-            __builder.AddAttribute(3, "Float", (object)(Float.Left));
+            __builder.AddAttribute(1, "Size", HeadingSize.Is3);
+            __builder.AddAttribute(2, "Margin", Margin.Is4.FromRight.Is4.FromLeft.Is4.FromTop.Is2.FromBottom);
+            __builder.AddAttribute(3, "Float", Float.Left);
             __builder.AddAttribute(4, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
             {
                 __builder2.AddMarkupContent(5, "\r\n Skupiny\r\n");
@@ -31,10 +31,10 @@ namespace Rentador.Components
             __builder.CloseComponent();
             __builder.AddMarkupContent(6, "\r\n");
             __builder.OpenComponent<Button>(7);
-            __builder.AddAttribute(8, "Color", (object)(Color.Success));
-            __builder.AddAttribute(9, "Margin", (object)(Margin.Is4.FromRight.Is4.FromLeft.Is4.FromTop.Is2.FromBottom));
-            __builder.AddAttribute(10, "Padding", (object)(Padding.Is4.FromLeft.Is4.FromRight));
-            __builder.AddAttribute(11, "Float", (object)(Float.Right));
+            __builder.AddAttribute(8, "Color", Color.Success);
+            __builder.AddAttribute(9, "Margin", Margin.Is4.FromRight.Is4.FromLeft.Is4.FromTop.Is2.FromBottom);
+            __builder.AddAttribute(10, "Padding", Padding.Is4.FromLeft.Is4.FromRight);
+            __builder.AddAttribute(11, "Float", Float.Right);
             __builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddGroup));
             __builder.AddAttribute(13, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
             {
@@ -46,9 +46,9 @@ namespace Rentador.Components
             if (controlPanel.Groups.Count == 0)
             {
                 __builder.OpenComponent<Heading>(16);
-                __builder.AddAttribute(17, "Size", (object)(HeadingSize.Is2));
-                __builder.AddAttribute(18, "Margin", (object)(Margin.Is4));
-                __builder.AddAttribute(19, "Alignment", (object)(TextAlignment.Center));
+                __builder.AddAttribute(17, "Size", HeadingSize.Is2);
+                __builder.AddAttribute(18, "Margin", Margin.Is4);
+                __builder.AddAttribute(19, "Alignment", TextAlignment.Center);
                 __builder.AddAttribute(20, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
                 {
                     __builder2.AddMarkupContent(21, "\r\n  ŽÁDNÉ SKUPINY\r\n ");
@@ -60,7 +60,7 @@ namespace Rentador.Components
                 foreach (var item in controlPanel.Groups)
                 {
                     __builder.OpenComponent<GroupComponent>(22);
-                    __builder.AddAttribute(23, "GroupObject", (object)(item));
+                    __builder.AddAttribute(23, "GroupObject", item);
                     // Each GroupComponent reports through OnShow when it opens or closes, so this
                     // page can keep track of which single group is open.
                     __builder.AddAttribute(24, "OnShow", (Action<Group, bool>)(OnGroupShow));

@@ -25,12 +25,12 @@ namespace Rentador.Components
                 // position in the tree.
                 case "Floorplans-Groups":
                     __builder.OpenComponent<PanelFloorplans>(0);
-                    __builder.AddAttribute(1, "ShowGroups", (object)(true));
+                    __builder.AddAttribute(1, "ShowGroups", true);
                     __builder.CloseComponent();
                     break;
                 case "Floorplans-Nodes":
                     __builder.OpenComponent<PanelFloorplans>(2);
-                    __builder.AddAttribute(3, "ShowGroups", (object)(false));
+                    __builder.AddAttribute(3, "ShowGroups", false);
                     __builder.CloseComponent();
                     break;
                 case "Buttons":

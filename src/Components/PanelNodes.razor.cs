@@ -14,8 +14,8 @@ namespace Rentador.Components
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<Heading>(0);
-            __builder.AddAttribute(1, "Size", (object)(HeadingSize.Is3));
-            __builder.AddAttribute(2, "Margin", (object)(Margin.Is4));
+            __builder.AddAttribute(1, "Size", HeadingSize.Is3);
+            __builder.AddAttribute(2, "Margin", Margin.Is4);
             __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
             {
                 __builder2.AddMarkupContent(4, "\r\n Prvky\r\n");
@@ -23,8 +23,8 @@ namespace Rentador.Components
             __builder.CloseComponent();
             __builder.AddMarkupContent(5, "\r\n\r\n");
             __builder.OpenComponent<Nodes>(6);
-            __builder.AddAttribute(7, "NodeList", (object)(GetAllNodes()));
-            __builder.AddAttribute(8, "Nested", (object)(false));
+            __builder.AddAttribute(7, "NodeList", GetAllNodes());
+            __builder.AddAttribute(8, "Nested", false);
             __builder.CloseComponent();
         }
 
