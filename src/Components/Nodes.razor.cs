@@ -142,7 +142,7 @@ namespace Rentador.Components
                 {
                     builder.OpenComponent<Icon>(51);
                     // The icon shows the direction of this key's sort.
-                    builder.AddAttribute(52, "Name", item.Descending ? (object)(IconName)15 : (object)(IconName)12);
+                    builder.AddAttribute(52, "Name", item.Descending ? IconName.SortDown : IconName.SortUp);
                     builder.CloseComponent();
                 }
 
