@@ -195,10 +195,7 @@ namespace Rentador
             // resolve to one object per scope.
             services.AddScoped<AuthenticationStateProvider, Rentador.Areas.Identity.RevalidatingIdentityAuthenticationStateProvider<JBlazor.IdentityUser>>();
             services.AddScoped<IHostEnvironmentAuthenticationStateProvider>(sp =>
-            {
-                var provider = (ServerAuthenticationStateProvider)sp.GetRequiredService<AuthenticationStateProvider>();
-                return provider;
-            });
+                (ServerAuthenticationStateProvider)sp.GetRequiredService<AuthenticationStateProvider>());
         }
 
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env, IServiceProvider serviceProvider)

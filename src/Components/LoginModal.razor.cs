@@ -233,7 +233,7 @@ namespace Rentador.Components
 
             // Short-circuit evaluation means the password is checked only when FindByNameAsync
             // found a user. A null user counts as a failure.
-            Boolean success = (user != null && (await signInManager.CheckPasswordSignInAsync(user, password, true)).Succeeded) ? true : false;
+            bool success = user != null && (await signInManager.CheckPasswordSignInAsync(user, password, true)).Succeeded;
 
             // Both fields are cleared on success and on failure, so the entered password does not
             // stay in component state.
