@@ -29,10 +29,10 @@ namespace Rentador.Components
         string ip;
         bool ipToSave;
         bool loadingNodes;
-        bool typToSave;
+        bool typeToSave;
         int type;
         int connectionTimeout;
-        int refreshtimeout;
+        int refreshTimeout;
         bool showLoader;
         string loaderText;
         bool savingInProgress = false;          //FLAG determines if we are already saving - to prevent parameters set after saving, because controlpanel causes set parameters
@@ -309,7 +309,7 @@ namespace Rentador.Components
                     {
                         fieldBody.OpenComponent<NumericEdit<int>>(155);
                         fieldBody.AddAttribute(156, "Style", "width: 8rem;");
-                        fieldBody.AddAttribute(157, "Value", refreshtimeout);
+                        fieldBody.AddAttribute(157, "Value", refreshTimeout);
                         fieldBody.AddAttribute(158, "ValueChanged", EventCallback.Factory.Create<int>(this, PropertyChanged));
                         fieldBody.CloseComponent();
                     }));
@@ -630,7 +630,7 @@ namespace Rentador.Components
             ip = GatewayObject.IPAddress.ToString();
             type = (int)GatewayObject.Type;
             connectionTimeout = GatewayObject.ConnectionTimeout;
-            refreshtimeout = GatewayObject.RefreshTimeout;
+            refreshTimeout = GatewayObject.RefreshTimeout;
         }
 
         /// <summary>
@@ -687,9 +687,9 @@ namespace Rentador.Components
                 // The mask is the text from the first "{TYPE:" up to, but not including, the next
                 // "}". For the name mask "S-{TYPE:a|b|c|d|e|f}-{NUM}", typeMask is
                 // "{TYPE:a|b|c|d|e|f}".
-                int ind1 = bulkName.IndexOf("{TYPE:");
-                int ind2 = bulkName.IndexOf("}", ind1);
-                string typeMask = bulkName.Substring(ind1, ind2 - ind1);
+                int typeStart = bulkName.IndexOf("{TYPE:");
+                int typeEnd = bulkName.IndexOf("}", typeStart);
+                string typeMask = bulkName.Substring(typeStart, typeEnd - typeStart);
 
                 //parse {TYPE:...} mask
                 var mask = typeMask.Split(':');
@@ -782,7 +782,7 @@ namespace Rentador.Components
             // to 4.
             GatewayObject.Type = (GatewayType)type;
             GatewayObject.ConnectionTimeout = connectionTimeout;
-            GatewayObject.RefreshTimeout = refreshtimeout;
+            GatewayObject.RefreshTimeout = refreshTimeout;
             controlPanel.SaveGateway(GatewayObject);
             StateHasChanged();
 
@@ -799,7 +799,7 @@ namespace Rentador.Components
             ip = GatewayObject.IPAddress.ToString();
             type = (int)GatewayObject.Type;
             connectionTimeout = GatewayObject.ConnectionTimeout;
-            refreshtimeout = GatewayObject.RefreshTimeout;
+            refreshTimeout = GatewayObject.RefreshTimeout;
 
             StateHasChanged();
         }
@@ -823,7 +823,7 @@ namespace Rentador.Components
             // The refresh timeout cannot go below MinTimeout for luxmeter gateways, or below five
             // times MinTimeout for all other types. For example, with MinTimeout 10 on a mixed
             // gateway, an entry of 20 is raised to 50.
-            refreshtimeout = Math.Max(value, GatewayObject.MinTimeout * multiplier);
+            refreshTimeout = Math.Max(value, GatewayObject.MinTimeout * multiplier);
 
             // needSave compares every edited field with the gateway, not just the one that
             // changed. Reverting all fields by hand therefore hides the Save and Cancel buttons
@@ -832,7 +832,7 @@ namespace Rentador.Components
                 GatewayObject.IPAddress.ToString() != ip ||
                 type != (int)GatewayObject.Type ||
                 connectionTimeout != GatewayObject.ConnectionTimeout ||
-                refreshtimeout != GatewayObject.RefreshTimeout);
+                refreshTimeout != GatewayObject.RefreshTimeout);
             StateHasChanged();
         }
 
@@ -847,7 +847,7 @@ namespace Rentador.Components
                 GatewayObject.IPAddress.ToString() != ip ||
                 type != (int)GatewayObject.Type ||
                 connectionTimeout != GatewayObject.ConnectionTimeout ||
-                refreshtimeout != GatewayObject.RefreshTimeout;
+                refreshTimeout != GatewayObject.RefreshTimeout;
             nameToSave = GatewayObject.Name != name;
             StateHasChanged();
         }
@@ -861,7 +861,7 @@ namespace Rentador.Components
                 GatewayObject.IPAddress.ToString() != ip ||
                 type != (int)GatewayObject.Type ||
                 connectionTimeout != GatewayObject.ConnectionTimeout ||
-                refreshtimeout != GatewayObject.RefreshTimeout;
+                refreshTimeout != GatewayObject.RefreshTimeout;
             ipToSave = GatewayObject.IPAddress.ToString() != ip;
             StateHasChanged();
         }
@@ -877,8 +877,8 @@ namespace Rentador.Components
                 GatewayObject.IPAddress.ToString() != ip ||
                 type != (int)GatewayObject.Type ||
                 connectionTimeout != GatewayObject.ConnectionTimeout ||
-                refreshtimeout != GatewayObject.RefreshTimeout;
-            typToSave = (int)GatewayObject.Type != type;
+                refreshTimeout != GatewayObject.RefreshTimeout;
+            typeToSave = (int)GatewayObject.Type != type;
             StateHasChanged();
         }
 
@@ -909,7 +909,7 @@ namespace Rentador.Components
         {
             // Unlike the other cancel methods, this one does not request a re-render.
             type = (int)GatewayObject.Type;
-            typToSave = false;
+            typeToSave = false;
         }
 
         /// <summary>
@@ -975,7 +975,7 @@ namespace Rentador.Components
                 ip = GatewayObject.IPAddress.ToString();
                 type = (int)GatewayObject.Type;
                 connectionTimeout = GatewayObject.ConnectionTimeout;
-                refreshtimeout = GatewayObject.RefreshTimeout;
+                refreshTimeout = GatewayObject.RefreshTimeout;
 
                 InvokeAsync(() =>
                 {
