@@ -1106,8 +1106,8 @@ namespace Rentador.Components
             // The wrapper only exists in the page after the first render, so its size can be read
             // here and not in OnInitialized. Until this runs, canvasSize keeps its 100 x 100
             // default. getCanvasSize returns width then height.
-            var canvassizearray = await jsRuntime.InvokeAsync<int[]>("getCanvasSize", "canvasWrapper");
-            canvasSize = new Size(canvassizearray[0], canvassizearray[1]);
+            var canvasSizeArray = await jsRuntime.InvokeAsync<int[]>("getCanvasSize", "canvasWrapper");
+            canvasSize = new Size(canvasSizeArray[0], canvasSizeArray[1]);
             planOriginalSize = GetSize(planFile);
             FitPlanToView();
             StateHasChanged();
@@ -1457,11 +1457,11 @@ namespace Rentador.Components
     private void FitPlanToView()
     {
         var originalSize = planOriginalSize;
-        float maxscale = (originalSize.Height/canvasSize.Height > originalSize.Width/canvasSize.Width) ? canvasSize.Height : canvasSize.Width;
-        float maxoriginalscale = (originalSize.Height/canvasSize.Height > originalSize.Width/canvasSize.Width) ? originalSize.Height : originalSize.Width;
-        float ratio = maxscale / maxoriginalscale;
+        float maxScale = (originalSize.Height/canvasSize.Height > originalSize.Width/canvasSize.Width) ? canvasSize.Height : canvasSize.Width;
+        float maxOriginalScale = (originalSize.Height/canvasSize.Height > originalSize.Width/canvasSize.Width) ? originalSize.Height : originalSize.Width;
+        float ratio = maxScale / maxOriginalScale;
 
-        planSize = new SizeF(Convert.ToSingle(originalSize.Width * ratio), Convert.ToSingle(originalSize.Height * ratio));
+        planSize = new SizeF(originalSize.Width * ratio, originalSize.Height * ratio);
         // canvasSize is an integer Size, so the halves are integer divisions. An odd canvas width
         // puts the center half a pixel left of the exact middle.
         centerPoint = new PointF(canvasSize.Width / 2, canvasSize.Height / 2);
@@ -1759,8 +1759,8 @@ namespace Rentador.Components
         // the height the wrapper had before.
         canvasSize = new Size(0, 0);
         await InvokeAsync(() => StateHasChanged());
-        var canvassizearray = await jsRuntime.InvokeAsync<int[]>("getCanvasSize", "canvasWrapper");
-        canvasSize = new Size(canvassizearray[0], canvassizearray[1]);
+        var canvasSizeArray = await jsRuntime.InvokeAsync<int[]>("getCanvasSize", "canvasWrapper");
+        canvasSize = new Size(canvasSizeArray[0], canvasSizeArray[1]);
         // After a resize the view is always refitted; any zoom and pan the user had are dropped.
         FitPlanToView();
 

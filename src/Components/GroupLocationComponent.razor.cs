@@ -337,7 +337,6 @@ namespace Rentador.Components
                             // event's position, so a step takes effect one move event late.
                             if (Math.Abs(mousePointStart.X - mousePoint.X) > 10)
                             {
-                                var xx = Math.Sign(mousePointStart.X - mousePoint.X);
                                 // Brightness moves one step of 10 for each pass where the pointer
                                 // has travelled more than 10 screen pixels since the last step,
                                 // clamped to 10..100. Dragging right lowers start minus current,
@@ -375,7 +374,6 @@ namespace Rentador.Components
                         {
                             if (Math.Abs(mousePointStart.X - mousePoint.X) > 10)
                             {
-                                var xx = Math.Sign(mousePointStart.X - mousePoint.X);
                                 value = Math.Max(10, Math.Min(100, value - (Math.Sign(mousePointStart.X - mousePoint.X) * 10)));
                                 mousePointStart = new PointF(Convert.ToSingle(e.Touches[0].ScreenX), Convert.ToSingle(e.Touches[0].ScreenY));
                                 moved = true;
