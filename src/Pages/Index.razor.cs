@@ -47,7 +47,7 @@ namespace Rentador.Pages
 
         // Back<->Forward navigation
         private string cookieName;
-        private string redToken;
+        private string readToken;
         private string newToken;
 
         /// <summary>
@@ -228,10 +228,10 @@ namespace Rentador.Pages
 
             // Cookies init
             cookieName = Guid.NewGuid().ToString();
-            // Initial cookie for this circuit, with lifetime argument 1/24 ≈ 0.0417. redToken
+            // Initial cookie for this circuit, with lifetime argument 1/24 ≈ 0.0417. readToken
             // starts empty until the first location change.
             newToken = Guid.NewGuid().ToString();
-            redToken = "";
+            readToken = "";
             // This call is not awaited, so initialization continues without waiting for the cookie
             // to be set.
             jsRuntime.InvokeVoidAsync("mySetCookie", cookieName, newToken, 1.0F / 24.0F);
@@ -258,10 +258,9 @@ namespace Rentador.Pages
         /// <param name="e"></param>
         private async void Navigation_LocationChanged(object sender, LocationChangedEventArgs e)
         {
-            // Read the token stored under the previous cookie name before rotating, so redToken
+            // Read the token stored under the previous cookie name before rotating, so readToken
             // holds the value set for the location the user just left.
-            string currLocation = await jsRuntime.InvokeAsync<string>("myGetCookie", cookieName);
-            redToken = currLocation;
+            readToken = await jsRuntime.InvokeAsync<string>("myGetCookie", cookieName);
             // A fresh cookie name and token are made on every location change, so each navigation
             // step has its own marker.
             cookieName = Guid.NewGuid().ToString();
