@@ -1201,12 +1201,8 @@ namespace Rentador.Core
 			this.halManager.CommandStarted -= new EventHandler(this.HalManager_CommandStarted);
 			this.halManager.CommandFinished -= new EventHandler(this.HalManager_CommandFinished);
 
-			if (this.scadaManager != null)
-			{
-				this.scadaManager.RegisterDataReaded -= new EventHandler<ScadaReadEventArgs>(ScadaManager_RegisterDataReaded);
-				this.scadaManager.ScadaConnectionEstablished -= new EventHandler(ScadaManager_ScadaConnectionEstablished);
-				((IDisposable)this.scadaManager).Dispose();
-			}
+			this.UnregisterScadaEvents();
+			(this.scadaManager as IDisposable)?.Dispose();
 		}
         
 
