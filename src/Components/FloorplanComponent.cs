@@ -1777,10 +1777,10 @@ namespace Rentador.Components
         resizeReference.Dispose();
 
         browserResizeService.OnResize -= Browser_OnResize;
-        if (FloorplanObject != null)
+        if (subscribedFloorplan != null)
         {
-            FloorplanObject.NodesChanged -= Floorplan_NodesChanged;
-            FloorplanObject.GroupsChanged -= Floorplan_GroupsChanged;
+            subscribedFloorplan.NodesChanged -= Floorplan_NodesChanged;
+            subscribedFloorplan.GroupsChanged -= Floorplan_GroupsChanged;
         }
     }
 
